@@ -23,6 +23,7 @@ class ListItem {
 
 class DParam {
   public const int SLIDER = 0, TOGGLE = 1, CHOICE = 2, BUTTON = 3, LABEL = 4;
+  public static class Kind { public const int Slider = SLIDER, Button = TOGGLE, Options = CHOICE, SlideBtn = BUTTON, Caption = LABEL; }
   public int Type; public string Label = ""; public RectangleF R;
   public Color Color = Color.Empty; public string Sub; public bool Center, Wrap;
   /// <summary>
@@ -43,6 +44,10 @@ class DParam {
   /// </summary>
   public int RouteIn = -1, RouteOut = -1;   // 5.3: editable input/output route for FxPanels save only
 }
+
+// One strip's geometry in its panel body: slot width and left edge, centre, fader x, height,
+// fader travel and meter span.
+struct StripGeo { public float W, X0, Cx, Sx, H, FTop, FBot, MTop, MBot; }
 
 // Native menu colors (ContextMenuStrip otherwise renders light); Win7 only respects ProfessionalColorTable.
 class DarkMenuColors : ProfessionalColorTable {

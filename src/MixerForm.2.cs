@@ -177,8 +177,9 @@ partial class MixerForm : Form {
                 // Copies the loop variables so each toggle's lambdas keep their own input and
                 // output. A for-loop variable captured directly would be shared by every closure.
                 int inn = n, outp = p;
+                RouteBinding rb = new RouteBinding { In = inn, Out = outp, Owner = this };
                 DParam t = PToggle(new RectangleF(pr.X + lw + n * cw + 3, y + 3, cw - 6, gy - 6), "",
-                    () => eng.GetRoute(inn, outp), v => eng.SetRoute(inn, outp, v));
+                    rb.Get, rb.Set);
                 t.RouteIn = inn;
                 t.RouteOut = outp;
                 t.OnText = "ON";
@@ -237,33 +238,30 @@ partial class MixerForm : Form {
         float cx = pr.X + gw + 12;
         float cw = pr.Right - cx;
         float rh = pr.Height / 6f;
+        EqBinding eb = new EqBinding { dsp = d, Owner = this };
         DParam pband = PChoice(Rw(cx, pr.Y, cw, rh, 0), "BAND", BandNames, () => eqBand, v => eqBand = v);
         pband.LabelW = 44;
-        // The getter and setter read eqBand when they are called. The sliders therefore follow
+        // The bound accessors read eqBand when they are called. The sliders therefore follow
         // whichever band is currently selected, and the default also comes from that band.
         DParam pf = PSlider(Rw(cx, pr.Y, cw, rh, 1), "FREQ", 20, 20000, ChanDsp.DefHz[eqBand], 0, true,
-            () => d.EqHz[eqBand], v => d.EqHz[eqBand] = v, FmtHz);
+            eb.GetHz, eb.SetHz, FmtHz);
         pf.LabelW = 44;
-        PSlider(Rw(cx, pr.Y, cw, rh, 2), "GAIN", -15, 15, 0, 0.5f, false, () => d.EqDb[eqBand], v => d.EqDb[eqBand] = v,
+        PSlider(Rw(cx, pr.Y, cw, rh, 2), "GAIN", -15, 15, 0, 0.5f, false, eb.GetDb, eb.SetDb,
                 FmtDb).LabelW = 44;
         DParam pq = PSlider(Rw(cx, pr.Y, cw, rh, 3), "WIDTH", 0.3f, 8, ChanDsp.DefQ[eqBand], 0, true,
-                () => d.EqQ[eqBand], v => d.EqQ[eqBand] = v, v => "Q " + v.ToString("0.00", CultureInfo.InvariantCulture));
+                eb.GetQ, eb.SetQ, v => "Q " + v.ToString("0.00", CultureInfo.InvariantCulture));
         pq.LabelW = 44;
         RectangleF rg = Rw(cx, pr.Y, cw, rh, 4);
         float bw = (rg.Width - 12) / 3;
-        PToggle(new RectangleF(rg.X, rg.Y + 3, bw, rh - 6), "EQ ON", () => d.EqOn, v => d.EqOn = v);
-        PToggle(new RectangleF(rg.X + bw + 6, rg.Y + 3, bw, rh - 6), "BAND ON", () => d.EqBandOn[eqBand], v => d.EqBandOn[eqBand] = v);
-        PButton(new RectangleF(rg.X + 2 * (bw + 6), rg.Y + 3, bw, rh - 6), "FLAT", () => {
-            for (int b = 0; b < 4; b++) {
-                d.EqDb[b] = 0;
-            }
-        });
+        PToggle(new RectangleF(rg.X, rg.Y + 3, bw, rh - 6), "EQ ON", eb.GetEqOn, eb.SetEqOn);
+        PToggle(new RectangleF(rg.X + bw + 6, rg.Y + 3, bw, rh - 6), "BAND ON", eb.GetBandOn, eb.SetBandOn);
+        PButton(new RectangleF(rg.X + 2 * (bw + 6), rg.Y + 3, bw, rh - 6), "FLAT", eb.Flat);
         RectangleF rfl = Rw(cx, pr.Y, cw, rh, 5);
         // HPF is offered only on inputs. Output filtering is handled on the crossover page.
         if (!isOut) {
-            PToggle(new RectangleF(rfl.X, rfl.Y + 3, 60, rh - 6), "HPF", () => d.HpfOn, v => d.HpfOn = v);
+            PToggle(new RectangleF(rfl.X, rfl.Y + 3, 60, rh - 6), "HPF", eb.GetHpfOn, eb.SetHpfOn);
             DParam ph = PSlider(new RectangleF(rfl.X + 66, rfl.Y, rfl.Width - 66, rh), "", 20, 400, 80, 0, true,
-                () => d.HpfHz, v => d.HpfHz = v, FmtHz);
+                eb.GetHpfHz, eb.SetHpfHz, FmtHz);
             ph.LabelW = 0;
             ph.ValueW = 56;
             ph.Dim = !d.HpfOn;

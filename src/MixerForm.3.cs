@@ -402,27 +402,19 @@ namespace TelviRia
         /// <summary>Mengikat LED dan knob width/freq/gain satu band EQ.</summary>
         private void BindPeq(int b, Ctl led, Ctl kw, Ctl kf, Ctl kg)
         {
-            // act reads EqOn and BandOn each time it is called, so the knobs follow later toggles
-            // without being bound again.
-            Func<bool> act = () => Dsp(sel).EqOn && Dsp(sel).BandOn[b];
+            // IsActive reads EqOn and BandOn each time it is called, so the knobs follow later
+            // toggles without being bound again.
+            BandBinding bb = new BandBinding { Owner = this, Band = b };
+            Func<bool> act = bb.IsActive;
             Func<int> pg = () => 3;
-            led.GetOn = () => Dsp(sel).BandOn[b];
-            led.SetOn = v => { var d = Dsp(sel); d.BandOn[b] = v; d.Touch(); };
+            led.GetOn = bb.GetOn;
+            led.SetOn = bb.SetOn;
             led.PageOf = pg; led.Band = b;
-            // The width knob passes raw Q through GetN/SetN with no normalization, unlike
-            // frequency and gain.
-            kw.GetN = () => Dsp(sel).EqQ[b];
-            kw.SetN = n => { var d = Dsp(sel); d.EqQ[b] = n; d.Touch(); };
-            kw.Reset = () => { var d = Dsp(sel); d.EqQ[b] = 1f; d.Touch(); };
-            kw.ValText = () => FmtQ(Dsp(sel).EqQ[b]);
-            kf.GetN = () => Log1k(Dsp(sel).EqHz[b]);
-            kf.SetN = n => { var d = Dsp(sel); d.EqHz[b] = Unlog1k(n); d.Touch(); };
-            kf.Reset = () => { var d = Dsp(sel); d.EqHz[b] = DEFHZ[b]; d.Touch(); };
-            kf.ValText = () => FmtHz(Dsp(sel).EqHz[b]);
-            kg.GetN = () => LinN(Dsp(sel).EqDb[b], EQ_MIN, EQ_MAX);
-            kg.SetN = n => { var d = Dsp(sel); d.EqDb[b] = LinV(n, EQ_MIN, EQ_MAX, EQ_STEP); d.Touch(); };
-            kg.Reset = () => { var d = Dsp(sel); d.EqDb[b] = 0; d.Touch(); };
-            kg.ValText = () => FmtDb(Dsp(sel).EqDb[b]);
+            // Each knob works on 0..1: width on a log Q scale, frequency on a log Hz scale, gain
+            // linear in dB.
+            kw.GetN = bb.GetQN; kw.SetN = bb.SetQN; kw.Reset = bb.ResetQ; kw.ValText = bb.QText;
+            kf.GetN = bb.GetHzN; kf.SetN = bb.SetHzN; kf.Reset = bb.ResetHz; kf.ValText = bb.HzText;
+            kg.GetN = bb.GetDbN; kg.SetN = bb.SetDbN; kg.Reset = bb.ResetDb; kg.ValText = bb.DbText;
             // knob aktif hanya bila EQ dan band-nya menyala
             Ctl[] ws = { kw, kf, kg };
             foreach (Ctl w in ws) { w.Active = act; w.PageOf = pg; w.Band = b; }
