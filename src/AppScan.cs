@@ -77,9 +77,11 @@ namespace TelviRia {
                 });
             } catch { }
             if (found != 0) return found;
-            Process[] ps = Process.GetProcessesByName(procName);
-            foreach (Process p in ps) p.Dispose();
-            return ps.Length > 0 ? ps[0].Id : 0;
+            foreach (Process p in Process.GetProcessesByName(procName)) {
+                if (found == 0) found = p.Id;
+                p.Dispose();
+            }
+            return found;
         }
     }
 }

@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace TelviRia.Tests {
+    // The jobs that move sound, on the stand-in endpoints of a folder each test writes.
+    public class AudioJobTests {
+        static bool Near(float v, float want) { return Math.Abs(v - want) < 0.03f; }
+
+        [Fact]
+        public void FirstStartOpensTheDefaultMicMutedAndTheDefaultOutputAndTicksMeters() {
+            string dir = Rig.Card();
+            Rig.Sine(Path.Combine(dir, Rig.Mic + ".wav"), 440, 0.5f);
+            MixerForm f = Rig.Form(true);
+            Engine e = Rig.Eng(f);
+            try {
+                Assert.True(Rig.Until(() => e.InStatus(0) == "LIVE" && e.OutStatus(0) == "LIVE"));
+                Assert.Equal(Rig.Mic, e.Ins[0].Resolved);
+                Assert.Equal(Rig.Speakers, e.Outs[0].Resolved);
+                Assert.True(e.Ins[0].Mute);
+                Assert.Equal(2, Rig.Get<List<DevInfo>>(f, "renDevs").Count);
+                Assert.True(Rig.Until(() => Rig.PlayedPeak(dir, Rig.Speakers) == 0f));
+                Rig.Click(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Kind.Mute && c.Ch == 0)));
+                Assert.True(Rig.Until(() => Near(Rig.PlayedPeak(dir, Rig.Speakers), 0.5f)));
+                Rig.Call(f, "OnTick", null, EventArgs.Empty);
+                Assert.True(Rig.Get<float[]>(f, "lv")[0] > 0.4f);
+            } finally { Rig.Close(f); }
+        }
+
+        [Fact]
+        public void SumberListPicksAMicAndShowsItsDeviceAndLatency() {
+            string dir = Rig.Card();
+            MixerForm f = Rig.Form(true);
+            Engine e = Rig.Eng(f);
+            try {
+                Rig.Select(f, 2);
+                Rig.Choose(f, Rig.Mic);
+                Assert.Equal(SrcType.Mic, e.Ins[2].Src.Type);
+                Assert.True(Rig.Until(() => e.InStatus(2) == "LIVE" && e.OutStatus(0) == "LIVE"));
+                Assert.Equal(Rig.Mic, e.Ins[2].Resolved);
+                Assert.True(Rig.Until(() => ((string)Rig.Call(f, "LatencyText")).StartsWith("DELAY ")));
+                Rig.Choose(f, "— Kosong (tanpa sumber) —");
+                Assert.Equal("OFF", e.InStatus(2));
+            } finally { Rig.Close(f); }
+        }
+
+        [Fact]
+        public void AnApplicationSourceWaitsWhileClosedAndNoticesItClosing() {
+            string dir = Rig.Card();
+            Rig.Sine(Path.Combine(dir, "apps", "musikku.wav"), 300, 0.4f);
+            Engine e = new Engine();
+            e.SetOutput(0, "", "");
+            try {
+                e.SetSource(0, new SourceSpec(SrcType.App, "musikku", "Musikku"));
+                Assert.True(Rig.Until(() => e.InStatus(0) == "WAIT"));
+                Process app = Rig.App(dir, "musikku");
+                Assert.True(Rig.Until(() => e.InStatus(0) == "LIVE"));
+                Assert.Contains("PID " + app.Id, e.Ins[0].Resolved);
+                Assert.True(Rig.Until(() => Near(Rig.PlayedPeak(dir, Rig.Speakers), 0.4f)));
+                app.Kill();
+                Assert.True(Rig.Until(() => e.InStatus(0) == "WAIT" && e.InError(0).Contains("ditutup")));
+            } finally { e.Shutdown(); }
+        }
+
+        [Fact]
+        public void LoopbackAndAllSystemSoundCaptureWhatIsPlayed() {
+            string dir = Rig.Card();
+            Rig.Sine(Path.Combine(dir, "apps", "pemutar.wav"), 500, 0.3f);
+            Process app = Rig.App(dir, "pemutar");
+            Engine e = new Engine();
+            try {
+                e.SetOutput(0, "", "");
+                e.SetOutput(1, "{0.0.0.00000000}.{" + Rig.Phones + "}", Rig.Phones);
+                // IN 1: all sound but TelviRia (the app) -> OUT 1 only; IN 2: loopback of OUT 1's speakers -> OUT 2 only.
+                e.SetSource(0, new SourceSpec(SrcType.SystemAll, "", "Semua Suara Sistem"));
+                e.SetRoute(0, 1, false);
+                e.SetSource(1, new SourceSpec(SrcType.Loopback, "", "Speaker Default Windows"));
+                Assert.True(Rig.Until(() => Near(Rig.PlayedPeak(dir, Rig.Speakers), 0.3f)));
+                Assert.True(Rig.Until(() => Near(Rig.PlayedPeak(dir, Rig.Phones), 0.3f)));
+                Assert.True(e.Blocked(e.Ins[1], e.Outs[0]));
+            } finally { e.Shutdown(); app.Kill(); }
+        }
+
+        [Fact]
+        public void InputsMixIntoTheOutputThroughFaderAndMute() {
+            string dir = Rig.Card();
+            Rig.Sine(Path.Combine(dir, Rig.Mic + ".wav"), 440, 0.5f);
+            MixerForm f = Rig.Form(true);
+            Engine e = Rig.Eng(f);
+            try {
+                Rig.Click(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Kind.Mute && c.Ch == 0)));
+                Rig.Wheel(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Kind.Fader && c.Ch == 0)), -5);
+                float want = 0.5f * Engine.FaderGain(0.65f);
+                Assert.True(Rig.Until(() => Near(Rig.PlayedPeak(dir, Rig.Speakers), want)));
+                Rig.Click(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Kind.Mute && c.Ch == 8)));
+                Assert.True(Rig.Until(() => Rig.PlayedPeak(dir, Rig.Speakers) == 0f));
+            } finally { Rig.Close(f); }
+        }
+
+        [Fact]
+        public void OutputListPicksASpeakerOrAVirtualMicOpenedExclusive() {
+            string dir = Rig.NewDir("recording *" + Rig.Mic, "recording " + Rig.CableOut, "playback *" + Rig.Speakers,
+                "playback " + Rig.Cable, "playback " + Rig.Cable16);
+            MixerForm f = Rig.Form(true);
+            Engine e = Rig.Eng(f);
+            try {
+                Rig.Select(f, 9);
+                Rig.Choose(f, Rig.Speakers);
+                Assert.True(Rig.Until(() => e.OutStatus(1) == "LIVE" && e.Outs[1].Resolved == Rig.Speakers));
+                Assert.False(e.Outs[1].ExclusiveActive);
+                Rig.Choose(f, Rig.Cable);
+                Assert.True(e.Outs[1].Exclusive);
+                Assert.True(Rig.Until(() => e.OutStatus(1) == "LIVE" && e.Outs[1].ExclusiveActive));
+                Assert.Equal(Rig.Cable, e.Outs[1].Resolved);
+                Rig.Choose(f, "— Tidak ada (mati) —");
+                Assert.Equal("OFF", e.OutStatus(1));
+            } finally { Rig.Close(f); }
+        }
+    }
+}
