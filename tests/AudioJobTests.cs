@@ -118,5 +118,54 @@ namespace TelviRia.Tests {
                 Assert.Equal("OFF", e.OutStatus(1));
             } finally { Rig.Close(f); }
         }
+    
+        [Fact]
+        public void HanyaTelviriaHoldsTheCableAndItsSiblingUntilSwitchedOff() {
+            string dir = Rig.NewDir("recording *" + Rig.Mic, "recording " + Rig.CableOut, "playback *" + Rig.Speakers,
+                "playback " + Rig.Cable, "playback " + Rig.Cable16);
+            MixerForm f = Rig.Form(true);
+            Engine e = Rig.Eng(f);
+            try {
+                Rig.Select(f, 9);
+                Rig.Choose(f, Rig.Cable);
+                Assert.True(Rig.Until(() => e.Outs[1].ExclusiveActive));
+                e.SetSource(2, new SourceSpec(SrcType.Loopback, "{0.0.0.00000000}.{" + Rig.Cable16 + "}", Rig.Cable16));
+                Assert.True(Rig.Until(() => e.InStatus(2) == "ERROR" && e.InError(2).Contains("dipakai")));
+                Rig.Paint(f);
+                Rig.Click(f, Rig.At(f, 2, Rig.Get<System.Drawing.RectangleF>(f, "btnWinName")));
+                Assert.Contains(Rig.CableOut, Rig.Get<string>(f, "toast"));
+                Rig.Click(f, Rig.At(f, 2, Rig.Get<System.Drawing.RectangleF>(f, "btnExcl")));
+                Assert.False(e.Outs[1].Exclusive);
+                Assert.True(Rig.Until(() => e.OutStatus(1) == "LIVE" && !e.Outs[1].ExclusiveActive));
+                Assert.True(Rig.Until(() => e.InStatus(2) == "LIVE"));
+            } finally { Rig.Close(f); }
+        }
+
+        [Fact]
+        public void AVirtualCableAsDefaultPlaybackIsWarnedAndWithoutOneTheInstallRowShows() {
+            Rig.NewDir("recording *" + Rig.CableOut, "playback *" + Rig.Cable);
+            MixerForm f = Rig.Form(true);
+            try {
+                Assert.Equal(Rig.Cable, Rig.Get<string>(f, "leakDevice"));
+                System.Drawing.RectangleF fix = Rig.Get<System.Drawing.RectangleF>(f, "btnFixDefault");
+                Rig.Click(f, new System.Drawing.PointF(fix.X + 5, fix.Y + 5));
+                Assert.Contains("Set as Default Device", Rig.Get<string>(f, "toast"));
+            } finally { Rig.Close(f); }
+            Rig.Card();
+            f = Rig.Form(false);
+            Rig.Select(f, 8);
+            Assert.Equal("", Rig.Get<string>(f, "leakDevice"));
+            Assert.Contains(Rig.Get<List<ListItem>>(f, "items"), i => i.Text.Contains("VB-CABLE") && i.Act != null);
+        }
+
+        [Fact]
+        public void RefreshListsAnEndpointAddedSinceStart() {
+            string dir = Rig.Card();
+            MixerForm f = Rig.Form(false);
+            File.AppendAllText(Path.Combine(dir, "endpoints.txt"), "recording USB Mic (Headset)\n");
+            Assert.DoesNotContain(Rig.Get<List<ListItem>>(f, "items"), i => i.Text == "USB Mic (Headset)");
+            Rig.Click(f, Rig.At(f, 2, Rig.Get<System.Drawing.RectangleF>(f, "btnRefresh")));
+            Assert.Contains(Rig.Get<List<ListItem>>(f, "items"), i => i.Text == "USB Mic (Headset)");
+        }
     }
 }

@@ -106,7 +106,25 @@ namespace TelviRia.Tests {
         public static Ctl Ctl(MixerForm f, Predicate<Ctl> which) { return Get<List<Ctl>>(f, "ctls").Find(which); }
         // A parameter of the open page of the main display, by label.
         public static DParam Param(MixerForm f, string label) { Paint(f); return Get<List<DParam>>(f, "dps").Find(d => d.Label == label); }
-        public static void ClickParam(MixerForm f, string label) { Click(f, At(f, 2, Param(f, label).R)); }
+        public static void ClickParam(MixerForm f, string label, int clicks = 1) { Click(f, At(f, 2, Param(f, label).R), clicks); }
+        public static List<DParam> Params(MixerForm f) { Paint(f); return Get<List<DParam>>(f, "dps"); }
+        // Clicks a slider's track at t (0 = left end, 1 = right end).
+        public static void Slide(MixerForm f, DParam d, float t) {
+            float x0 = d.R.X + d.LabelW, x1 = d.R.Right - d.ValueW - 6;
+            Click(f, At(f, 2, new RectangleF(x0 + t * (x1 - x0), d.R.Y, 0, d.R.Height)));
+        }
+        public static PointF AtPoint(MixerForm f, int pid, PointF local) { return At(f, pid, new RectangleF(local, SizeF.Empty)); }
+
+        // Peak of the second half of a 0.2 s sine of amplitude 0.1 after the channel's processing.
+        public static float Tone(ChanProc p, ChanDsp d, double hz, bool output) {
+            int n = 9600 * 2;
+            float[] b = new float[n];
+            for (int i = 0; i < n; i += 2) b[i] = b[i + 1] = (float)(0.1 * Math.Sin(2 * Math.PI * hz * (i / 2) / 48000));
+            p.Process(d, b, n, output);
+            float pk = 0;
+            for (int i = n / 2; i < n; i++) pk = Math.Max(pk, Math.Abs(b[i]));
+            return pk;
+        }
         // A row of the SUMBER list, by its text.
         public static void Choose(MixerForm f, string text) {
             Paint(f);
