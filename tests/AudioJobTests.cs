@@ -31,7 +31,7 @@ namespace TelviRia.Tests {
 
         [Fact]
         public void SumberListPicksAMicAndShowsItsDeviceAndLatency() {
-            string dir = Rig.Card();
+            Rig.Card();
             MixerForm f = Rig.Form(true);
             Engine e = Rig.Eng(f);
             try {
@@ -100,35 +100,32 @@ namespace TelviRia.Tests {
         }
 
         [Fact]
-        public void OutputListPicksASpeakerOrAVirtualMicOpenedExclusive() {
-            string dir = Rig.NewDir("recording *" + Rig.Mic, "recording " + Rig.CableOut, "playback *" + Rig.Speakers,
-                "playback " + Rig.Cable, "playback " + Rig.Cable16);
+        public void OutputListPicksASpeakerOrNone() {
+            Rig.Card();
             MixerForm f = Rig.Form(true);
             Engine e = Rig.Eng(f);
             try {
                 Rig.Select(f, 9);
-                Rig.Choose(f, Rig.Speakers);
-                Assert.True(Rig.Until(() => e.OutStatus(1) == "LIVE" && e.Outs[1].Resolved == Rig.Speakers));
-                Assert.False(e.Outs[1].ExclusiveActive);
-                Rig.Choose(f, Rig.Cable);
-                Assert.True(e.Outs[1].Exclusive);
-                Assert.True(Rig.Until(() => e.OutStatus(1) == "LIVE" && e.Outs[1].ExclusiveActive));
-                Assert.Equal(Rig.Cable, e.Outs[1].Resolved);
+                Rig.Choose(f, Rig.Phones);
+                Assert.True(Rig.Until(() => e.OutStatus(1) == "LIVE" && e.Outs[1].Resolved == Rig.Phones));
+                Assert.False(e.Outs[1].Exclusive);
                 Rig.Choose(f, "— Tidak ada (mati) —");
                 Assert.Equal("OFF", e.OutStatus(1));
+                Assert.Null(e.Outs[1].DeviceId);
             } finally { Rig.Close(f); }
         }
-    
+
         [Fact]
-        public void HanyaTelviriaHoldsTheCableAndItsSiblingUntilSwitchedOff() {
-            string dir = Rig.NewDir("recording *" + Rig.Mic, "recording " + Rig.CableOut, "playback *" + Rig.Speakers,
+        public void AVirtualMicOutputOpensExclusiveAndHanyaTelviriaHoldsItsSiblingUntilSwitchedOff() {
+            Rig.NewDir("recording *" + Rig.Mic, "recording " + Rig.CableOut, "playback *" + Rig.Speakers,
                 "playback " + Rig.Cable, "playback " + Rig.Cable16);
             MixerForm f = Rig.Form(true);
             Engine e = Rig.Eng(f);
             try {
                 Rig.Select(f, 9);
                 Rig.Choose(f, Rig.Cable);
-                Assert.True(Rig.Until(() => e.Outs[1].ExclusiveActive));
+                Assert.True(e.Outs[1].Exclusive);
+                Assert.True(Rig.Until(() => e.OutStatus(1) == "LIVE" && e.Outs[1].ExclusiveActive && e.Outs[1].Resolved == Rig.Cable));
                 e.SetSource(2, new SourceSpec(SrcType.Loopback, "{0.0.0.00000000}.{" + Rig.Cable16 + "}", Rig.Cable16));
                 Assert.True(Rig.Until(() => e.InStatus(2) == "ERROR" && e.InError(2).Contains("dipakai")));
                 Rig.Paint(f);
