@@ -15,6 +15,9 @@ namespace TelviRia.Tests {
     static class Rig {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
+        // Folders left by an earlier run go first.
+        static Rig() { foreach (string d in Directory.GetDirectories(Path.GetTempPath(), "telviria-test-*")) try { Directory.Delete(d, true); } catch (IOException) { } }
+
         // A new endpoint folder (TELVIRIA_AUDIO_DIR) and settings folder (XDG_CONFIG_HOME).
         public static string NewDir(params string[] endpoints) {
             string dir = Path.Combine(Path.GetTempPath(), "telviria-test-" + Guid.NewGuid().ToString("N"));
