@@ -329,13 +329,11 @@ namespace TelviRia {
             return Float32At48k(format, out c) ? 0 : CA.AUDCLNT_E_UNSUPPORTED_FORMAT;
         }
         public int GetMixFormat(out IntPtr format) {                         // 48 kHz stereo float32
-            format = Marshal.AllocCoTaskMem(40);
+            IntPtr f = CA.AllocFormat();
             byte[] b = new byte[40];
-            BitConverter.GetBytes((ushort)0xFFFE).CopyTo(b, 0); BitConverter.GetBytes((short)2).CopyTo(b, 2);
-            BitConverter.GetBytes(StubAudio.Rate).CopyTo(b, 4); BitConverter.GetBytes(StubAudio.Rate * 8).CopyTo(b, 8);
-            BitConverter.GetBytes((short)8).CopyTo(b, 12); BitConverter.GetBytes((short)32).CopyTo(b, 14);
-            BitConverter.GetBytes((short)22).CopyTo(b, 16); BitConverter.GetBytes((short)32).CopyTo(b, 18);
-            BitConverter.GetBytes(3).CopyTo(b, 20); new Guid("00000003-0000-0010-8000-00aa00389b71").ToByteArray().CopyTo(b, 24);
+            Marshal.Copy(f, b, 0, 40);
+            Marshal.FreeHGlobal(f);
+            format = Marshal.AllocCoTaskMem(40);                             // the caller frees it with FreeCoTaskMem
             Marshal.Copy(b, 0, format, 40);
             return 0;
         }
