@@ -135,7 +135,9 @@ namespace TelviRia {
                 w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + bytes); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
                 w.Write(16); w.Write((short)3); w.Write((short)2); w.Write(Rate); w.Write(Rate * 8); w.Write((short)8); w.Write((short)32);
                 w.Write(Encoding.ASCII.GetBytes("data")); w.Write(bytes);
-                for (int i = 0; i < frames * 2; i++) w.Write(st[i]);
+                byte[] data = new byte[bytes];
+                Buffer.BlockCopy(st, 0, data, 0, bytes);
+                w.Write(data);
             }
         }
 
