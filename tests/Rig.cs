@@ -35,12 +35,9 @@ namespace TelviRia.Tests {
         // 48 kHz stereo float32 sine.
         public static void Sine(string path, double hz, float amp, double secs = 0.5) {
             int n = (int)(48000 * secs);
-            using (BinaryWriter w = new BinaryWriter(File.Create(path))) {
-                w.Write("RIFF".ToCharArray()); w.Write(36 + n * 8); w.Write("WAVEfmt ".ToCharArray());
-                w.Write(16); w.Write((short)3); w.Write((short)2); w.Write(48000); w.Write(48000 * 8); w.Write((short)8); w.Write((short)32);
-                w.Write("data".ToCharArray()); w.Write(n * 8);
-                for (int i = 0; i < n; i++) { float v = (float)(amp * Math.Sin(2 * Math.PI * hz * i / 48000)); w.Write(v); w.Write(v); }
-            }
+            float[] st = new float[n * 2];
+            for (int i = 0; i < n; i++) st[i * 2] = st[i * 2 + 1] = (float)(amp * Math.Sin(2 * Math.PI * hz * i / 48000));
+            StubAudio.WriteWav(path, st, n);
         }
 
         // Peak of the last 0.3 s that the playback endpoint played (played/NAME.wav).
