@@ -400,9 +400,11 @@ namespace TelviRia {
                     if (oc.Exclusive && Environment.TickCount - nextRetry >= 0) {
                         nextRetry = Environment.TickCount + 3000;
                         string ne;
+                        // The own shared stream holds the endpoint while it runs, so it is stopped
+                        // for the attempt and started again when the attempt fails.
+                        try { ac.Stop(); } catch { }
                         CA.Excl x = CA.OpenExclusive(dev, true, out ne);   // device kembali bebas → buat ulang low latency
                         if (x != null) {
-                            try { ac.Stop(); } catch { }
                             // The shared client is released before taking exclusive mode; nulling
                             // the references keeps finally from releasing them twice.
                             CA.Rel(rend); rend = null; CA.Rel(ac); ac = null;
@@ -411,6 +413,7 @@ namespace TelviRia {
                             return;
                         }
                         oc.ExclusiveNote = "Kunci eksklusif belum bisa (" + ne + ") - sementara mode biasa, dicoba lagi otomatis";
+                        CA.Check(ac.Start(), "Start");
                     }
                     CA.Check(ac.GetCurrentPadding(out uint padding), "GetCurrentPadding");
                     // Writes only enough to bring the queued amount up to the target, keeping

@@ -381,11 +381,12 @@ namespace TelviRia
         {
             Bitmap bmp = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
             // This changes the live scale and layout fields. After a snapshot the window keeps
-            // that layout until UpdateScale runs again.
+            // that layout until UpdateScale runs again, and redraws its base bitmap to match.
             sc = Math.Min(w / BW, h / BH); LW = w / sc; LH = h / sc; ox = 0; oy = 0;
             Relayout();
             using (Graphics g = Graphics.FromImage(bmp))
             { RenderBase(g); g.ResetTransform(); RenderOverlay(g); }
+            dirty = true;
             return bmp;
         }
 

@@ -341,10 +341,11 @@ namespace TelviRia {
 
   static class Prompt {
     public static string Show(IWin32Window owner, string title, string text, string value) {
+      using (Font font = new Font("Segoe UI", 9))
       using (Form f = new Form()) {
         f.Text = title; f.FormBorderStyle = FormBorderStyle.FixedDialog; f.StartPosition = FormStartPosition.CenterParent;
         f.MaximizeBox = false; f.MinimizeBox = false; f.ShowInTaskbar = false;
-        f.AutoScaleDimensions = new SizeF(96, 96); f.AutoScaleMode = AutoScaleMode.Dpi; f.Font = new Font("Segoe UI", 9);
+        f.AutoScaleDimensions = new SizeF(96, 96); f.AutoScaleMode = AutoScaleMode.Dpi; f.Font = font;
         f.BackColor = Color.FromArgb(0x1E, 0x20, 0x23); f.ForeColor = Color.White;
         f.ClientSize = new Size(340, 118);
         Label l = new Label { Text = text, Left = 12, Top = 12, Width = 316, ForeColor = Color.FromArgb(0xC8, 0xCD, 0xD4) };
@@ -361,8 +362,8 @@ namespace TelviRia {
         ok.BackColor = Color.FromArgb(0x27, 0xA0, 0x96);
         f.Controls.AddRange(new Control[] { l, t, ok, no });
         f.AcceptButton = ok; f.CancelButton = no;
-        // Cancel, Esc and closing the window all return null. The form and its controls are
-        // disposed by the using block.
+        // Cancel, Esc and closing the window all return null. The form, its controls and its
+        // font are disposed by the using blocks.
         return f.ShowDialog(owner) == DialogResult.OK ? t.Text.Trim() : null;
       }
     }

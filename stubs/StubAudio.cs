@@ -185,9 +185,11 @@ namespace TelviRia {
             Adapter = a >= 0 && b > a ? name.Substring(a + 1, b - a - 1) : "";
         }
 
-        // Holds: an exclusive stream refuses every other one, and waits for none to be open.
+        // Holds, from Initialize or Start to Stop: an exclusive stream refuses every other one, and
+        // waits for none to be held.
         public int Join(StubClient c, bool excl) {
             lock (users) {
+                if (users.Contains(c)) return 0;
                 if (exclusive != null || (excl && users.Count > 0)) return CA.AUDCLNT_E_DEVICE_IN_USE;
                 users.Add(c);
                 if (excl) exclusive = c;
@@ -342,6 +344,7 @@ namespace TelviRia {
         public int GetDevicePeriod(out long defaultPeriod, out long minimumPeriod) { defaultPeriod = minimumPeriod = StubAudio.PeriodHns; return 0; }
         public int Start() {
             if (!init) return CA.AUDCLNT_E_NOT_INITIALIZED;
+            if (ep != null) { int hr = ep.Join(this, excl); if (hr < 0) return hr; }
             start = StubAudio.Now; queueEnd = start; started = true;
             if (render && pre.Count > 0) { float[] p = pre.ToArray(); pre.Clear(); ep.Play(start, p, p.Length / 2); queueEnd = start + p.Length / 2; }
             StubAudio.Tick(this, true);

@@ -122,9 +122,15 @@ namespace TelviRia.Tests {
             MixerForm f = Rig.Form(true);
             Engine e = Rig.Eng(f);
             try {
+                // While OUT 1 plays to the cable, OUT 2 falls back to shared mode, and takes the cable
+                // exclusive once OUT 1 has moved off it.
+                e.SetOutput(0, "{0.0.0.00000000}.{" + Rig.Cable + "}", Rig.Cable);
+                Assert.True(Rig.Until(() => e.OutStatus(0) == "LIVE"));
                 Rig.Select(f, 9);
                 Rig.Choose(f, Rig.Cable);
                 Assert.True(e.Outs[1].Exclusive);
+                Assert.True(Rig.Until(() => e.OutStatus(1) == "LIVE" && !e.Outs[1].ExclusiveActive && e.Outs[1].ExclusiveNote != ""));
+                e.SetOutput(0, "{0.0.0.00000000}.{" + Rig.Speakers + "}", Rig.Speakers);
                 Assert.True(Rig.Until(() => e.OutStatus(1) == "LIVE" && e.Outs[1].ExclusiveActive && e.Outs[1].Resolved == Rig.Cable));
                 e.SetSource(2, new SourceSpec(SrcType.Loopback, "{0.0.0.00000000}.{" + Rig.Cable16 + "}", Rig.Cable16));
                 Assert.True(Rig.Until(() => e.InStatus(2) == "ERROR" && e.InError(2).Contains("dipakai")));
