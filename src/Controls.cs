@@ -23,7 +23,6 @@ class ListItem {
 
 class DParam {
   public const int SLIDER = 0, TOGGLE = 1, CHOICE = 2, BUTTON = 3, LABEL = 4;
-  public static class Kind { public const int Slider = SLIDER, Button = TOGGLE, Options = CHOICE, SlideBtn = BUTTON, Caption = LABEL; }
   public int Type; public string Label = ""; public RectangleF R;
   public Color Color = Color.Empty; public string Sub; public bool Center, Wrap;
   /// <summary>

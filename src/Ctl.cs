@@ -36,6 +36,4 @@ namespace TelviRia {
     public Func<string> ValText;    // numeric value display
     public Func<bool> Active;       // label/ring: lit when overlay/panel active
   }
-  // The names BuildCtls gives the codes above; a strip's "Meter" is its channel display (LCD).
-  static class Kind { public const int Button = Ctl.BTN, Toggle = Ctl.LED, Mute = Ctl.MUTE, Fader = Ctl.FADER, Meter = Ctl.LCD; }
 }

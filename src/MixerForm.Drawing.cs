@@ -583,18 +583,18 @@ namespace TelviRia
         {
             switch (c.Kind)
             {
-                case 0:
+                case Ctl.BTN:
                     DrawButton(g, c.R, c.Label, c.On, cGreen, c.Accent, c.Radius);
                     if (c.Caption != null)
                         TxtC(g, c.Caption, fTiny, cText, c.R.X + c.R.Width / 2f, c.R.Bottom + 3f, 70f);
                     break;
-                case 1:
+                case Ctl.LED:
                     DrawLedBtn(g, c.R, c.GetOn != null ? c.GetOn() : c.On, c.Label);
                     break;
-                case 2:
+                case Ctl.MUTE:
                     DrawButton(g, c.R, "MUTE", GetMute(c.Ch), cRed, Color.Empty, 4f);
                     break;
-                case 3:
+                case Ctl.KNOB:
                     {
                         // A control with no Active callback counts as active.
                         bool active = c.Active == null || c.Active();
@@ -604,10 +604,10 @@ namespace TelviRia
                             TxtC(g, c.ValText(), fTiny, active ? Hex(14673646) : Hex(6121331), cx, c.R.Bottom + 1f, 76f);
                         break;
                     }
-                case 4:
+                case Ctl.FADER:
                     DrawFaderCap(g, c.Ch);
                     break;
-                case 5:
+                case Ctl.LCD:
                     DrawLcd(g, c.R, c.Ch);
                     break;
             }

@@ -112,9 +112,9 @@ namespace TelviRia
             {
                 Ctl c = ctls[i];
                 if (c.P != pid) continue;
-                // Kind 3 controls get a hit area 6 px larger on each side than their drawn
+                // Knobs get a hit area 6 px larger on each side than their drawn
                 // rectangle.
-                RectangleF h = c.Kind == 3 ? RectangleF.Inflate(c.R, 6, 6) : c.R;
+                RectangleF h = c.Kind == Ctl.KNOB ? RectangleF.Inflate(c.R, 6, 6) : c.R;
                 if (h.Contains(local)) return c;
             }
             return null;

@@ -30,7 +30,7 @@ namespace TelviRia
                 // cursor di atas slider = nilainya digeser 1 step per langkah
                 // scroll — skala log untuk parameter log, linear untuk yang lain, dibulatkan lewat SnapVal
                 DParam p = HitParam(lp);
-                if (p == null || p.Type != DParam.Kind.Slider) return;
+                if (p == null || p.Type != DParam.SLIDER) return;
                 float v = p.Get();
                 // Log sliders change by a ratio of 6% per step so the feel is the same at any
                 // value; linear sliders use WheelStep, then Step, then 1/100 of the range as the
@@ -63,7 +63,7 @@ namespace TelviRia
             bool off = d.Dim || d.Disabled;
             switch (d.Type)
             {
-                case DParam.Kind.Caption:
+                case DParam.LABEL:
                     Color cc = d.Color == Color.Empty ? cText : d.Color;
                     StringFormat caF = d.Center ? sfC : sfL;
                     if (d.Sub != null)              // teks dengan keterangan 1 baris di bawahnya
@@ -75,7 +75,7 @@ namespace TelviRia
                     else Txt(g, d.Label, fTiny, cc, r, caF);
                     break;
 
-                case DParam.Kind.Slider:
+                case DParam.SLIDER:
                     Color tc = off ? Hex(0x4F5965) : cText;
                     if (d.LabelW > 0) Txt(g, d.Label, fTiny, tc, new RectangleF(r.X, r.Y, d.LabelW - 4, r.Height), sfL);
                     RectangleF tr = Track(d);
@@ -93,7 +93,7 @@ namespace TelviRia
                         fSmall, off ? Hex(0x59636E) : Color.White, new RectangleF(r.Right - d.ValueW, r.Y, d.ValueW, r.Height), sfR);
                     break;
 
-                case DParam.Kind.Button:
+                case DParam.TOGGLE:
                     bool on = d.GetB();
                     string cap = d.OnText != null ? (on ? d.OnText : d.OffText) : d.Label;
                     float bh = Math.Min(r.Height, 24f);
@@ -105,7 +105,7 @@ namespace TelviRia
                     else DrawButton(g, br, cap, on, cGreen, Color.Empty, 4f);
                     break;
 
-                case DParam.Kind.Options:
+                case DParam.CHOICE:
                     float ox = r.X;
                     if (!string.IsNullOrEmpty(d.Label))
                     { Txt(g, d.Label, fTiny, cText, new RectangleF(r.X, r.Y, d.LabelW - 4, r.Height), sfL); ox += d.LabelW; }
@@ -118,7 +118,7 @@ namespace TelviRia
                         DrawButton(g, new RectangleF(ox + i * cw + 1, r.Y + (r.Height - obh) / 2, cw - 2, obh), d.Options[i], i == sel2, cGreen, Color.Empty, 3f);
                     break;
 
-                case DParam.Kind.SlideBtn:                 // tombol penuh lebar
+                case DParam.BUTTON:                 // tombol penuh lebar
                     float eh = Math.Min(r.Height, 22f);
                     DrawButton(g, new RectangleF(r.X, r.Y + (r.Height - eh) / 2, r.Width, eh), d.Label, false, cGreen, cTeal, 4f);
                     break;
@@ -312,7 +312,7 @@ namespace TelviRia
             ctls.Add(c); return c;
         }
         private Ctl AddKnob(float cx, float cy, float r, float val, bool big)
-        { Ctl c = Add(3, cx - r, cy - r, r * 2, r * 2, ""); c.Val = val; c.Big = big; return c; }      // 3 = knob
+        { Ctl c = Add(Ctl.KNOB, cx - r, cy - r, r * 2, r * 2, ""); c.Val = val; c.Big = big; return c; }
 
         private static float LinN(float v, float min, float max) { return Clamp01((v - min) / (max - min)); }
         /// <summary>

@@ -25,10 +25,10 @@ partial class MixerForm : Form {
 
     DParam HitParam(PointF lp) {
         // Scans from the last added control backwards so the one built last wins where rectangles
-        // overlap. Type 4 and disabled controls are never hit.
+        // overlap. Labels and disabled controls are never hit.
         for (int i = dps.Count - 1; i >= 0; i--) {
             DParam d = dps[i];
-            if (d.Type != 4 && !d.Disabled && d.R.Contains(lp)) {
+            if (d.Type != DParam.LABEL && !d.Disabled && d.R.Contains(lp)) {
                 return d;
             }
         }
@@ -498,7 +498,7 @@ partial class MixerForm : Form {
             return;
         }
         switch (hit.Type) {
-            case 0:
+            case DParam.SLIDER:
                 // A double-click restores the slider default. A single click jumps to the clicked
                 // position and keeps dragging while captured.
                 if (clicks == 2) {
@@ -509,17 +509,17 @@ partial class MixerForm : Form {
                     Capture = true;
                 }
                 break;
-            case 1:
+            case DParam.TOGGLE:
                 hit.SetB(!hit.GetB());
                 break;
-            case 2: {
+            case DParam.CHOICE: {
                     int ix = ChoiceIndex(hit, lp.X);
                     if (ix >= 0) {
                         hit.SetI(ix);
                     }
                 }
                 break;
-            case 3:
+            case DParam.BUTTON:
                 if (hit.Click != null) {
                     hit.Click();
                 }

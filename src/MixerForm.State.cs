@@ -25,10 +25,10 @@ namespace TelviRia
             {
                 // The four columns sit 80 units apart, so i=3 gives cx=282.
                 float cx = 42 + i * 80;
-                Ctl tg = Add(Kind.Toggle, cx - 13, 19, 26, 10, "");
+                Ctl tg = Add(Ctl.LED, cx - 13, 19, 26, 10, "");
                 Ctl gn = AddKnob(cx, 54, 19, 0.50f, false);
                 BindTop(i, tg, gn);
-                Ctl eqOn = Add(Kind.Toggle, cx + 12, 96, 20, 9, "");
+                Ctl eqOn = Add(Ctl.LED, cx + 12, 96, 20, 9, "");
                 Ctl k1 = AddKnob(cx, 140, 15, 0.50f, false);
                 Ctl k2 = AddKnob(cx, 187, 15, 0.50f, false);
                 Ctl k3 = AddKnob(cx, 234, 15, 0.50f, false);
@@ -39,7 +39,7 @@ namespace TelviRia
             for (int i = 0; i < 5; i++)
             {
                 string txt = (i < 4) ? (i + 1).ToString() : "●";
-                Ctl o = Add(Kind.Button, 4, 20 + i * 38, 28, 24, txt);
+                Ctl o = Add(Ctl.BTN, 4, 20 + i * 38, 28, 24, txt);
                 if (i == 4) o.Accent = cRed;
             }
             AddKnob(18, 236, 14, 0.50f, false);
@@ -47,7 +47,7 @@ namespace TelviRia
             curP = 2;
             for (int i = 0; i < PageNames.Length; i++)
             {
-                Ctl t = Add(Kind.Button, 0, 0, 54, 15, "");
+                Ctl t = Add(Ctl.BTN, 0, 0, 54, 15, "");
                 t.Caption = PageNames[i];
                 t.Radius = 7.5f;
                 t.Idx = i;
@@ -65,7 +65,7 @@ namespace TelviRia
                 for (int j = 0; j < labels.Length; j++)
                 {
                     // Two columns 78 apart and rows 48 apart: j=5 lands at x=90, y=110.
-                    Ctl c = Add(Kind.Button, 12 + (j % 2) * 78, 10 + (j / 2) * 48,
+                    Ctl c = Add(Ctl.BTN, 12 + (j % 2) * 78, 10 + (j / 2) * 48,
                                 70, 26, labels[j]);
                     if (j >= 4 && j < 8) c.Accent = cRed;
                     if (j < 4) c.Accent = Hex(0x3FA9FF);
@@ -78,7 +78,7 @@ namespace TelviRia
                     "LAYER A", "LAYER B" };
                 for (int j = 0; j < labels.Length; j++)
                 {
-                    Ctl c = Add(Kind.Button, 6, 14 + j * 58, 58, 28, labels[j]);
+                    Ctl c = Add(Ctl.BTN, 6, 14 + j * 58, 58, 28, labels[j]);
                     if (j >= 2 && j <= 4) c.Accent = cRed;
                     if (j >= 6) c.Accent = cGreen;
                 }
@@ -89,11 +89,11 @@ namespace TelviRia
                 "GRP 1", "GRP 2", "GRP 3", "GRP 4", "MTX 1", "MTX 2", "DCA 1", "DCA 2" };
             for (int j = 0; j < targets.Length; j++)
             {
-                Ctl c = Add(Kind.Button, 8 + (j % 2) * 72, 14 + (j / 2) * 46, 64, 26, targets[j]);
+                Ctl c = Add(Ctl.BTN, 8 + (j % 2) * 72, 14 + (j / 2) * 46, 64, 26, targets[j]);
                 c.Accent = Hex(0x3FA9FF);
             }
-            Add(Kind.Button, 8, 476, 64, 26, "USER 1");
-            Add(Kind.Button, 80, 476, 64, 26, "USER 2");
+            Add(Ctl.BTN, 8, 476, 64, 26, "USER 1");
+            Add(Ctl.BTN, 80, 476, 64, 26, "USER 2");
 
             // Per-strip
             for (int i = 0; i < 10; i++)
@@ -101,11 +101,11 @@ namespace TelviRia
                 // Every strip's controls are added at 0,0,1,1 and carry Ch so each one is tied to
                 // its channel.
                 curP = StripPanel(i);
-                Add(Kind.Fader, 0, 0, 1, 1, "").Ch = i;
-                Add(Kind.Mute, 0, 0, 1, 1, "MUTE").Ch = i;
-                Ctl s = Add(Kind.Button, 0, 0, 1, 1, "SEL"); s.Ch = i; s.Accent = Hex(0x3FA9FF);
-                Add(Kind.Button, 0, 0, 1, 1, "PFL").Ch = i;
-                Add(Kind.Meter, 0, 0, 1, 1, "").Ch = i;
+                Add(Ctl.FADER, 0, 0, 1, 1, "").Ch = i;
+                Add(Ctl.MUTE, 0, 0, 1, 1, "MUTE").Ch = i;
+                Ctl s = Add(Ctl.BTN, 0, 0, 1, 1, "SEL"); s.Ch = i; s.Accent = Hex(0x3FA9FF);
+                Add(Ctl.BTN, 0, 0, 1, 1, "PFL").Ch = i;
+                Add(Ctl.LCD, 0, 0, 1, 1, "").Ch = i;
             }
         }
 
@@ -465,7 +465,7 @@ namespace TelviRia
             lvL[0] = 0.82f; lvR[0] = 0.76f; lvL[1] = 0.5f; lvR[1] = 0.47f;
 
             foreach (Ctl b in ctls)
-                if ((b.Kind == Kind.Toggle && b.P == 0 && b.R.Y < 30 && b.R.X > 60)
+                if ((b.Kind == Ctl.LED && b.P == 0 && b.R.Y < 30 && b.R.X > 60)
                   || b.Caption == "ROUTING" || b.Label == "LAYER A" || b.Label == "MIX 1")
                     b.On = true;
             if (customLayout)

@@ -21,8 +21,6 @@ namespace TelviRia
 
         const int PG_SRC = 0, PG_ROUTE = 1, PG_GAIN = 2, PG_EQ = 3, PG_XO = 4, PG_DLY = 5, PG_PH = 6, PG_DYN = 7;
 
-        const int C_NAME = 0, C_SW = 2, C_FADER = 4, C_FLIGHT = 5;
-
         readonly bool live;
         readonly Engine eng = new Engine();
         float LW = BW, LH = BH;            // logical canvas size
@@ -320,19 +318,19 @@ namespace TelviRia
             {
                 if (c.P != p.Id || c.Ch < 0) continue;
                 var g = Geo(c.Ch);
-                if (c.Kind == C_NAME)
+                if (c.Kind == Ctl.BTN)
                 {
                     float w = Math.Min(60, g.W - 28);
                     c.R = new RectangleF(g.Cx - w / 2, c.Label == "SEL" ? 112 : 138, w, 20);
                 }
-                else if (c.Kind == C_SW)
+                else if (c.Kind == Ctl.MUTE)
                 {
                     float w = Math.Min(72, g.W - 20);
                     c.R = new RectangleF(g.Cx - w / 2, 78, w, 26);
                 }
-                else if (c.Kind == C_FADER)
+                else if (c.Kind == Ctl.FADER)
                     c.R = new RectangleF(g.Sx - 22, 198, 44, g.H - 16 - 198);
-                else if (c.Kind == C_FLIGHT)
+                else if (c.Kind == Ctl.LCD)
                     c.R = new RectangleF(g.X0 + 6, 20, g.W - 12, 50);
             }
         }
@@ -496,12 +494,12 @@ namespace TelviRia
 
         DParam PText(RectangleF r, string text, Color c)
         {
-            var d = AddP(4, r, text); d.Color = c; return d;
+            var d = AddP(DParam.LABEL, r, text); d.Color = c; return d;
         }
 
         DParam PSlider(RectangleF r, string label, float min, float max, float def, float step, bool log, Func<float> get, Action<float> set, Func<float, string> fmt)
         {
-            var d = AddP(0, r, label);
+            var d = AddP(DParam.SLIDER, r, label);
             d.Min = min; d.Max = max; d.Def = def; d.Step = step; d.Log = log;
             d.Get = get; d.Set = set; d.Fmt = fmt;
             return d;
@@ -509,17 +507,17 @@ namespace TelviRia
 
         DParam PToggle(RectangleF r, string label, Func<bool> get, Action<bool> set)
         {
-            var d = AddP(1, r, label); d.GetB = get; d.SetB = set; return d;
+            var d = AddP(DParam.TOGGLE, r, label); d.GetB = get; d.SetB = set; return d;
         }
 
         DParam PChoice(RectangleF r, string label, string[] opts, Func<int> get, Action<int> set)
         {
-            var d = AddP(2, r, label); d.Options = opts; d.GetI = get; d.SetI = set; return d;
+            var d = AddP(DParam.CHOICE, r, label); d.Options = opts; d.GetI = get; d.SetI = set; return d;
         }
 
         DParam PButton(RectangleF r, string label, Action click)
         {
-            var d = AddP(3, r, label); d.Click = click; return d;
+            var d = AddP(DParam.BUTTON, r, label); d.Click = click; return d;
         }
 
         DParam Sl(RectangleF r, string label, float min, float max, float def, float step, bool log, Func<float> get, Action<float> set, Func<float, string> fmt, bool dim)

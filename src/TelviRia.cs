@@ -124,15 +124,15 @@ namespace TelviRia {
       // not only by its header.
       if (c == null) { if (!locked) StartDockDrag(pid, 0, p); return; }
       switch (c.Kind) {
-        case 0: case 1:                        // toggle
+        case Ctl.BTN: case Ctl.LED:              // toggle
           // Toggles on panel 2 that carry an index are page tabs. They switch the page rather than
           // flipping a value.
           if (c.P == 2 && c.Idx >= 0) { SetPage(c.Idx); MarkSave(); return; }
           if (c.SetOn != null) { TouchProcessing(c); c.SetOn(!c.GetOn()); MarkSave(); }
           else c.On = !c.On;
           break;
-        case 2: SetMute(c.Ch, !GetMute(c.Ch)); MarkSave(); break;   // INn / PHn
-        case 3:                                // TRIM / P0-P4 parameter knob
+        case Ctl.MUTE: SetMute(c.Ch, !GetMute(c.Ch)); MarkSave(); break;   // INn / PHn
+        case Ctl.KNOB:                             // TRIM / P0-P4 parameter knob
           if (c.SetN != null) {
             TouchProcessing(c);
             if (e.Clicks == 2) { if (c.Reset != null) c.Reset(); MarkSave(); }
@@ -143,7 +143,7 @@ namespace TelviRia {
           // drag from there.
           if (e.Clicks == 2) c.Val = 0.5f;
           drag = c; dragY0 = lc.Y; dragV0 = c.Val; Capture = true; break;
-        case 4:                                // FADER
+        case Ctl.FADER:                            // FADER
           // A double click sets the fader to 0.75, which matches scalePos for the "0" mark.
           if (e.Clicks == 2) { SetFader(c.Ch, 0.75f); MarkSave(); break; }
           float ky = FaderY(c.Ch, GetFader(c.Ch));
@@ -152,7 +152,7 @@ namespace TelviRia {
           if (Math.Abs(lc.Y - ky) <= 14) dragOff = lc.Y - ky;
           else { dragOff = 0; SetFader(c.Ch, FaderVal(c.Ch, lc.Y)); }
           drag = c; Capture = true; break;
-        case 5:                                // channel name
+        case Ctl.LCD:                              // channel name
           if (e.Clicks == 2) { Rename(c.Ch); return; }
           SelectChannel(c.Ch);
           return;
@@ -194,7 +194,7 @@ namespace TelviRia {
       }
       if (drag != null) {
         PointF lp = panels[drag.P].ToLocal(p);
-        if (drag.Kind == 3) {
+        if (drag.Kind == Ctl.KNOB) {
           // 160 pixels of vertical travel cover the full 0..1 range. With Shift held it takes 640,
           // four times finer.
           float span = (Control.ModifierKeys & Keys.Shift) != 0 ? 640f : 160f;
@@ -237,7 +237,7 @@ namespace TelviRia {
       if (dragParam != null || dragEqBand >= 0) { dragParam = null; dragEqBand = -1; MarkSave(); }
       // The state is saved only for fader drags and bound knobs. Unbound knob values are not
       // saved.
-      if (drag != null && (drag.Kind == 4 || drag.SetN != null)) MarkSave();   // save a finished drag
+      if (drag != null && (drag.Kind == Ctl.FADER || drag.SetN != null)) MarkSave();   // save a finished drag
       drag = null; Capture = false;
     }
     protected override void OnMouseWheel(MouseEventArgs e) {
@@ -255,9 +255,9 @@ namespace TelviRia {
       Ctl c = HitCtl(pid, lp);
       if (c == null) return;
       // One notch moves a fader or a bound knob by 0.02 and an unbound knob by 0.04.
-      if (c.Kind == 4) { SetFader(c.Ch, GetFader(c.Ch) + steps * 0.02f); MarkSave(); }
-      else if (c.Kind == 3 && c.SetN != null) { TouchProcessing(c); c.SetN(Clamp01(c.GetN() + steps * 0.02f)); MarkSave(); }
-      else if (c.Kind == 3) c.Val = Clamp01(c.Val + steps * 0.04f);
+      if (c.Kind == Ctl.FADER) { SetFader(c.Ch, GetFader(c.Ch) + steps * 0.02f); MarkSave(); }
+      else if (c.Kind == Ctl.KNOB && c.SetN != null) { TouchProcessing(c); c.SetN(Clamp01(c.GetN() + steps * 0.02f)); MarkSave(); }
+      else if (c.Kind == Ctl.KNOB) c.Val = Clamp01(c.Val + steps * 0.04f);
       else return;
       dirty = true; Invalidate();
     }

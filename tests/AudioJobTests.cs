@@ -22,7 +22,7 @@ namespace TelviRia.Tests {
                 Assert.True(e.Ins[0].Mute);
                 Assert.Equal(2, Rig.Get<List<DevInfo>>(f, "renDevs").Count);
                 Assert.True(Rig.Until(() => Rig.PlayedPeak(dir, Rig.Speakers) == 0f));
-                Rig.Click(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Kind.Mute && c.Ch == 0)));
+                Rig.Click(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Ctl.MUTE && c.Ch == 0)));
                 Assert.True(Rig.Until(() => Near(Rig.PlayedPeak(dir, Rig.Speakers), 0.5f)));
                 Rig.Call(f, "OnTick", null, EventArgs.Empty);
                 Assert.True(Rig.Get<float[]>(f, "lv")[0] > 0.4f);
@@ -90,11 +90,11 @@ namespace TelviRia.Tests {
             MixerForm f = Rig.Form(true);
             Engine e = Rig.Eng(f);
             try {
-                Rig.Click(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Kind.Mute && c.Ch == 0)));
-                Rig.Wheel(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Kind.Fader && c.Ch == 0)), -5);
+                Rig.Click(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Ctl.MUTE && c.Ch == 0)));
+                Rig.Wheel(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Ctl.FADER && c.Ch == 0)), -5);
                 float want = 0.5f * Engine.FaderGain(0.65f);
                 Assert.True(Rig.Until(() => Near(Rig.PlayedPeak(dir, Rig.Speakers), want)));
-                Rig.Click(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Kind.Mute && c.Ch == 8)));
+                Rig.Click(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Ctl.MUTE && c.Ch == 8)));
                 Assert.True(Rig.Until(() => Rig.PlayedPeak(dir, Rig.Speakers) == 0f));
             } finally { Rig.Close(f); }
         }

@@ -15,7 +15,7 @@ namespace TelviRia.Tests {
             Rig.Card();
             MixerForm f = Rig.Form(false);
             Engine e = Rig.Eng(f);
-            Ctl fader = Rig.Ctl(f, c => c.Kind == Kind.Fader && c.Ch == 5);
+            Ctl fader = Rig.Ctl(f, c => c.Kind == Ctl.FADER && c.Ch == 5);
             PointF cap = Rig.AtPoint(f, fader.P, new PointF(0, (float)Rig.Call(f, "FaderY", 5, 0.75f)));
             cap.X = Rig.At(f, fader).X;
             Rig.Drag(f, cap, new PointF(cap.X, cap.Y + 80));
@@ -24,7 +24,7 @@ namespace TelviRia.Tests {
             Rig.Wheel(f, Rig.At(f, fader), 1);
             Rig.Click(f, Rig.At(f, fader), 2);
             Assert.Equal(0.75f, e.Ins[5].Fader);
-            Rig.Click(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Kind.Mute && c.Ch == 5)));
+            Rig.Click(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Ctl.MUTE && c.Ch == 5)));
             Assert.True(e.Ins[5].Mute);
             Rig.Select(f, 5);
             Assert.Equal(5, Rig.Get<int>(f, "sel"));
@@ -113,7 +113,7 @@ namespace TelviRia.Tests {
             Engine e = Rig.Eng(f);
             Rig.Select(f, 3);
             Rig.Choose(f, Rig.Mic);
-            Rig.Wheel(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Kind.Fader && c.Ch == 3)), -5);
+            Rig.Wheel(f, Rig.At(f, Rig.Ctl(f, c => c.Kind == Ctl.FADER && c.Ch == 3)), -5);
             System.Threading.Thread.Sleep(900);
             Rig.Call(f, "OnTick", null, EventArgs.Empty);
             string cfg = Path.Combine(dir, "config", "TelviRia", "telviria.cfg");

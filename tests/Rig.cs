@@ -133,6 +133,6 @@ namespace TelviRia.Tests {
             Call(f, "ChooseItem", it);
         }
         public static void Page(MixerForm f, int page) { Click(f, At(f, Ctl(f, c => c.P == 2 && c.Idx == page))); }
-        public static void Select(MixerForm f, int ch) { Click(f, At(f, Ctl(f, c => c.Kind == TelviRia.Kind.Meter && c.Ch == ch))); }
+        public static void Select(MixerForm f, int ch) { Click(f, At(f, Ctl(f, c => c.Kind == TelviRia.Ctl.LCD && c.Ch == ch))); }
     }
 }
