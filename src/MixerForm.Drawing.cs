@@ -346,8 +346,8 @@ namespace TelviRia
                     if (c.P == id)
                         DrawCtl(g, c);
                 }
-                // Panel id 2 also gets the display drawn inside its own clip and transform.
-                if (id == 2)
+                // The main display panel also gets the display drawn inside its own clip and transform.
+                if (id == P_DISP)
                     DrawDisplay(g);
                 g.Restore(state);
                 if (!locked)
@@ -408,7 +408,7 @@ namespace TelviRia
             RectangleF hdr = p.Header;
             // The hover and drag highlight appears only when the layout is unlocked.
             bool hot = !locked && (p.Id == hoverPanel || p.Id == dragPanel);
-            g.FillRectangle(B(p.Id == 9 ? Hex(1777961) : Hex(1908258)), r);
+            g.FillRectangle(B(p.Id == P_OUT ? Hex(1777961) : Hex(1908258)), r);
             g.FillRectangle(B(hot ? Hex(2767421) : Hex(2500397)), hdr);
             Line(g, Hex(1315863), 1f, r.X, hdr.Bottom, r.Right, hdr.Bottom);
             // A dragged panel gets a stronger outline alpha (230) than a hovered one (160).
@@ -416,7 +416,7 @@ namespace TelviRia
                 g.DrawRectangle(outline, r.X, r.Y, r.Width, r.Height);
             if (r.Width >= 60f)
             {
-                string title = p.Id == 0 ? p.Title + "  ·  " + ChTag(sel) + "  " + ChName(sel) : p.Title;
+                string title = p.Id == P_PROC ? p.Title + "  ·  " + ChTag(sel) + "  " + ChName(sel) : p.Title;
                 // The title width leaves 30 units for the close button, or 56 when the float
                 // button is also shown.
                 Txt(g, title, fSmall, Hex(15527666), new RectangleF(hdr.X + 8f, hdr.Y, hdr.Width - (p.HasFloat ? 56 : 30), hdr.Height), sfL);
@@ -452,7 +452,7 @@ namespace TelviRia
         {
             switch (id)
             {
-                case 0:
+                case P_PROC:
                     {
                         // Channels below 8 show GATE in the third section; the others show LIMIT.
                         string[] sections = { "PREAMP", "HPF", sel < 8 ? "GATE" : "LIMIT", "COMP" };
@@ -476,10 +476,10 @@ namespace TelviRia
                             Txt(g, kv.Value, fTiny, Hex(5200229), new RectangleF(10f, kv.Key - 6f, 11f, 12f), sfL);
                         break;
                     }
-                case 1:
+                case P_SOFT:
                     TxtC(g, "PAN", fTiny, cText, 18f, 252f, 36f);
                     break;
-                case 3:
+                case P_METER:
                     {
                         for (int i = 0; i < 4; i++)
                             DrawSegs(g, MeterCol(i), 32, 0f, false);
@@ -495,7 +495,7 @@ namespace TelviRia
                         }
                         break;
                     }
-                case 4:
+                case P_MON:
                     TxtC(g, "USB", fTiny, cDim, 46f, 3f, 60f);
                     FillGrad(g, new RectangleF(18f, 20f, 56f, 18f), 3f, Hex(723982), Hex(1579292));
                     FillRR(g, B(Hex(3108822)), new RectangleF(28f, 26f, 36f, 6f), 1.5f);
@@ -506,19 +506,19 @@ namespace TelviRia
                     g.FillEllipse(B(Hex(328966)), 41, 70, 10, 10);
                     TxtC(g, "LEVEL", fTiny, cDim, 46f, 149f, 60f);
                     break;
-                case 7:
+                case P_IN1:
                     for (int ch = 0; ch < 4; ch++)
                         DrawStripStatic(g, ch);
                     break;
-                case 8:
+                case P_IN2:
                     for (int ch = 4; ch < 8; ch++)
                         DrawStripStatic(g, ch);
                     break;
-                case 9:
+                case P_OUT:
                     DrawStripStatic(g, 8);
                     DrawStripStatic(g, 9);
                     break;
-                case 10:
+                case P_BUS:
                     TxtC(g, "SOFTKEYS", fTiny, cDim, 76f, 458f, 120f);
                     break;
             }

@@ -35,7 +35,7 @@ namespace TelviRia
             // The outputs have no pre-processing peak, so their post level stands in for the pre
             // meters.
             lvPre[8] = lv[8]; lvPre[9] = lv[9];
-            for (i = 0; i < 10; i++)
+            for (i = 0; i < NCH; i++)
             {
                 // The peak is held for 75 ticks, then decays by ×0.9 per tick. A new level equal
                 // to or above the hold resets it.
@@ -46,18 +46,18 @@ namespace TelviRia
             // Level decay and hold keep running while minimized, and only the painting is skipped.
             if (WindowState == FormWindowState.Minimized) return;
             // ---------- meter dinamis halaman DSP ----------
-            if (panels[2].Visible)
+            if (panels[P_DISP].Visible)
             {
-                if (page == 2 || page == 7) // DSP dynamic bars
+                if (page == PG_GAIN || page == PG_DYN) // DSP dynamic bars
                 {
                     string dy; ChanProc cp;
-                    if (page == 2)
+                    if (page == PG_GAIN)
                         dy = Segs(Level(lvPre[sel]), 240) + "|" + Segs(Level(holdPre[sel]), 600) + "|" + ClipCount(sel);
                     else { cp = Proc(sel); dy = cp.GateOpen + "|" + Math.Round(cp.GrComp, 1) + "|" + Math.Round(cp.GrLim, 1); }
                     // The dynamic readouts are compared as a string signature, so their area is
                     // invalidated only when a visible value changes.
                     if (dy != shownPageDyn)
-                    { shownPageDyn = dy; if (page == 2) { Inv(2, gainMeter); Inv(2, gainText); } else { Inv(2, grLeft); Inv(2, grRight); } }
+                    { shownPageDyn = dy; if (page == PG_GAIN) { Inv(P_DISP, gainMeter); Inv(P_DISP, gainText); } else { Inv(P_DISP, grLeft); Inv(P_DISP, grRight); } }
                 }
             }
             // ---------- toast ----------
@@ -66,28 +66,28 @@ namespace TelviRia
             if ((++tickN) % 6 == 0)
             {
                 StringBuilder sg = new StringBuilder();
-                for (int n = 0; n < 10; n++) sg.Append(ChStatus(n)).Append(ChError(n)).Append('|');
+                for (int n = 0; n < NCH; n++) sg.Append(ChStatus(n)).Append(ChError(n)).Append('|');
                 for (int n = 0; n < 8; n++) sg.Append(eng.Ins[n].Resolved).Append(eng.Ins[n].ActiveDeviceId).Append('|');
                 for (int n = 0; n < 2; n++) sg.Append(eng.Outs[n].Resolved).Append(eng.Outs[n].ActiveDeviceId).Append(eng.Outs[n].ExclusiveActive).Append(eng.Outs[n].ExclusiveNote).Append('|');
                 string sig = sg.ToString();
                 if (sig != statusSig) { statusSig = sig; dirty = true; Invalidate(); }
                 string lt = LatencyText();
-                if (lt != shownLat) { shownLat = lt; Inv(2, latRect); }
+                if (lt != shownLat) { shownLat = lt; Inv(P_DISP, latRect); }
             }
             // ---------- simpan state ----------
             if (DateTime.Now >= saveAt) SaveState();
             // ---------- meter strip ----------
-            for (int ch = 0; ch < 10; ch++)
+            for (int ch = 0; ch < NCH; ch++)
             {
                 // Invalidation happens only when the number of lit segments changes, not on every
                 // small level change.
                 int on = Segs(Level(lv[ch]), StripSegN(ch));
-                if (on != shownStrip[ch]) { shownStrip[ch] = on; int pid = StripPanel(ch); Inv(pid, StripMeter(ch)); Inv(pid, StripLeds(ch)); Inv(2, MiniMeter(ch)); }
+                if (on != shownStrip[ch]) { shownStrip[ch] = on; int pid = StripPanel(ch); Inv(pid, StripMeter(ch)); Inv(pid, StripLeds(ch)); Inv(P_DISP, MiniMeter(ch)); }
             }
             for (i = 0; i < 4; i++) // meter utama VU
             {
                 int on = Segs(Level(i % 2 == 0 ? lvL[i / 2] : lvR[i / 2]), 32);
-                if (on != shownMain[i]) { shownMain[i] = on; Inv(3, MeterCol(i)); }
+                if (on != shownMain[i]) { shownMain[i] = on; Inv(P_METER, MeterCol(i)); }
             }
             // ---------- virtual-mic leak detect (tiap 50 tick) ----------
             if (tickN % 50 == 0)
@@ -97,7 +97,7 @@ namespace TelviRia
             }
             // ---------- clock ----------
             string clk = DateTime.Now.ToString("HH:mm");
-            if (clk != shownClock) { shownClock = clk; Inv(2, clockRect); }
+            if (clk != shownClock) { shownClock = clk; Inv(P_DISP, clockRect); }
         }
 
         // ============================================================
@@ -122,14 +122,14 @@ namespace TelviRia
 
         bool OverDisplayItem(int pid, PointF local)
         {
-            if (pid != 2) return false;
+            if (pid != P_DISP) return false;
             // Footer cells accept clicks on every page.
-            for (int ch = 0; ch < 10; ch++) if (FooterCell(ch).Contains(local)) return true;
-            if (page != 0)
+            for (int ch = 0; ch < NCH; ch++) if (FooterCell(ch).Contains(local)) return true;
+            if (page != PG_SRC)
             {
                 if (!pageRect.Contains(local)) return false;
                 // On the EQ page, the graph counts as clickable only over a handle.
-                if (page == 3 && eqGraph.Contains(local)) return EqHandleAt(local) >= 0;
+                if (page == PG_EQ && eqGraph.Contains(local)) return EqHandleAt(local) >= 0;
                 return HitParam(local) != null;
             }
             if (btnRefresh.Contains(local) || btnRename.Contains(local) || btnExcl.Contains(local) || btnWinName.Contains(local)) return true;

@@ -13,7 +13,7 @@ namespace TelviRia
         /// <summary>Kursor di kurva EQ → Q band di kursor (atau band terakhir) dikali 1,15 per langkah wheel; di atas slider → nilainya digeser.</summary>
         private void PageWheel(PointF lp, int steps)
         {
-            if (page == 3 && eqGraph.Contains(lp))
+            if (page == PG_EQ && eqGraph.Contains(lp))
             {
                 // With no handle under the cursor the wheel acts on the band selected last, and
                 // that band stays selected.
@@ -51,9 +51,9 @@ namespace TelviRia
             RectangleF r = pageRect;
             FillRR(g, B(Hex(0x0A1119)), r, 3);
             StrokeRR(g, Hex(0x1C2A3A), 1f, r, 3);
-            if (page == 3) DrawEqGraph(g);
-            else if (page == 4) DrawXoGraph(g);
-            else if (page == 2) DrawGainScale(g);
+            if (page == PG_EQ) DrawEqGraph(g);
+            else if (page == PG_XO) DrawXoGraph(g);
+            else if (page == PG_GAIN) DrawGainScale(g);
             foreach (DParam d in dps) DrawParam(g, d);
         }
 
@@ -287,7 +287,7 @@ namespace TelviRia
         private void DrawGrMeters(Graphics g)
         {
             var p = Proc(sel); var d = Dsp(sel);
-            if (grLeft.Width > 10 && !Covered(2, grLeft))
+            if (grLeft.Width > 10 && !Covered(P_DISP, grLeft))
             {
                 // Channels below 8 are voice inputs and show gate state; the rest are outputs and
                 // show limiter gain reduction in the same place.
@@ -301,7 +301,7 @@ namespace TelviRia
                 else DrawGrBar(g, grLeft, d.LimOn ? p.GrLim : 0f, 12f, "LIMIT");
             }
             // An effect that is switched off shows 0 dB reduction, not the processor's last value.
-            if (grRight.Width > 10 && !Covered(2, grRight)) DrawGrBar(g, grRight, d.CompOn ? p.GrComp : 0f, 24f, "GR");
+            if (grRight.Width > 10 && !Covered(P_DISP, grRight)) DrawGrBar(g, grRight, d.CompOn ? p.GrComp : 0f, 24f, "GR");
         }
 
         // ---------------- pembangun widget ----------------
@@ -348,10 +348,10 @@ namespace TelviRia
                     kn.SetN = n => { var d = Dsp(sel); d.TrimDb = LinV(n, -24, 24, .5f); d.Touch(); };
                     kn.Reset = () => { var d = Dsp(sel); d.TrimDb = 0; d.Touch(); };
                     kn.ValText = () => FmtDb(Dsp(sel).TrimDb);
-                    kn.PageOf = () => 2;
+                    kn.PageOf = () => PG_GAIN;
                     led.Label = "Ø"; led.GetOn = () => Dsp(sel).Invert;
                     led.SetOn = v => { var d = Dsp(sel); d.Invert = v; d.Touch(); };
-                    led.PageOf = () => 6;
+                    led.PageOf = () => PG_PH;
                     break;
                 case 1:                                        // hipass / x-over ON
                     // Voice channels use the HPF at 20–400 Hz, outputs the crossover high-pass at
@@ -364,7 +364,7 @@ namespace TelviRia
                     // The LED reads the same state as the knob, so for outputs it is lit only in
                     // modes 1 and 3, the two modes that include the high-pass.
                     kn.Active = () => (sel < 8) ? Dsp(sel).HpfOn : (Dsp(sel).XoMode == 1 || Dsp(sel).XoMode == 3);
-                    kn.PageOf = () => (sel < 8) ? 3 : 4;
+                    kn.PageOf = () => (sel < 8) ? PG_EQ : PG_XO;
                     led.GetOn = kn.Active;
                     // X-over mode is two flags packed into 0..3 (0 FULL, 1 TOP, 2 SUB, 3 BAND):
                     // turning the LED on adds the high-pass half (2→3, else 1), turning it off
@@ -380,7 +380,7 @@ namespace TelviRia
                     kn.Reset = () => { var d = Dsp(sel); if (sel < 8) d.GateThr = -50; else d.LimCeil = -1; d.Touch(); };
                     kn.ValText = () => FmtDbfs((sel < 8) ? Dsp(sel).GateThr : Dsp(sel).LimCeil);
                     kn.Active = () => (sel < 8) ? Dsp(sel).GateOn : Dsp(sel).LimOn;
-                    kn.PageOf = () => 7;
+                    kn.PageOf = () => PG_DYN;
                     led.GetOn = kn.Active;
                     led.SetOn = v => { var d = Dsp(sel); if (sel < 8) d.GateOn = v; else d.LimOn = v; d.Touch(); };
                     led.PageOf = kn.PageOf;
@@ -391,7 +391,7 @@ namespace TelviRia
                     kn.Reset = () => { var d = Dsp(sel); d.CompThr = -18; d.Touch(); };
                     kn.ValText = () => FmtDbfs(Dsp(sel).CompThr);
                     kn.Active = () => Dsp(sel).CompOn;
-                    kn.PageOf = () => 7;
+                    kn.PageOf = () => PG_DYN;
                     led.GetOn = kn.Active;
                     led.SetOn = v => { var d = Dsp(sel); d.CompOn = v; d.Touch(); };
                     led.PageOf = kn.PageOf;
@@ -406,7 +406,7 @@ namespace TelviRia
             // toggles without being bound again.
             BandBinding bb = new BandBinding { Owner = this, Band = b };
             Func<bool> act = bb.IsActive;
-            Func<int> pg = () => 3;
+            Func<int> pg = () => PG_EQ;
             led.GetOn = bb.GetOn;
             led.SetOn = bb.SetOn;
             led.PageOf = pg; led.Band = b;
@@ -427,7 +427,7 @@ namespace TelviRia
             if (c.Band >= 0) eqBand = c.Band;                      // band EQ
             // The page switches only while panel 2 is visible and the target is a different page,
             // so touching a control elsewhere does not change pages.
-            if (c.PageOf != null && panels[2].Visible) { int p = c.PageOf(); if (p != page) SetPage(p); }
+            if (c.PageOf != null && panels[P_DISP].Visible) { int p = c.PageOf(); if (p != page) SetPage(p); }
         }
     }
 }

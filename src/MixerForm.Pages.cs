@@ -140,18 +140,18 @@ partial class MixerForm : Form {
         // The control list is rebuilt from scratch on every build. Page 0, or a page narrower than
         // 40 px, leaves it empty, so no clicks hit.
         dps.Clear();
-        if (page == 0 || pageRect.Width < 40) {
+        if (page == PG_SRC || pageRect.Width < 40) {
             return;
         }
         RectangleF pr = RectangleF.Inflate(pageRect, -6, -5);
         switch (page) {
-            case 1: BuildRouting(pr); break;
-            case 2: BuildGain(pr); break;
-            case 3: BuildEq(pr); break;
-            case 4: BuildXover(pr); break;
-            case 5: BuildDelay(pr); break;
-            case 6: BuildPhase(pr); break;
-            case 7: BuildDyn(pr); break;
+            case PG_ROUTE: BuildRouting(pr); break;
+            case PG_GAIN: BuildGain(pr); break;
+            case PG_EQ: BuildEq(pr); break;
+            case PG_XO: BuildXover(pr); break;
+            case PG_DLY: BuildDelay(pr); break;
+            case PG_PH: BuildPhase(pr); break;
+            case PG_DYN: BuildDyn(pr); break;
         }
     }
 
@@ -349,7 +349,7 @@ partial class MixerForm : Form {
         RectangleF rr = Rw(pr.X, pr.Y, pr.Width, rh, 4);
         PButton(new RectangleF(rr.X + 62, rr.Y + 3, 160, rh - 6), "RESET SEMUA DELAY", () => {
             // Channels 0–9 cover the eight inputs and the two outputs.
-            for (int c = 0; c < 10; c++) {
+            for (int c = 0; c < NCH; c++) {
                 Dsp(c).DelayMs = 0;
                 Dsp(c).Touch();
             }
@@ -365,7 +365,7 @@ partial class MixerForm : Form {
         float cw = pr.Width / 10f;
         float by = pr.Y + 36;
         float bh = Math.Max(22f, Math.Min(44f, pr.Height - 36 - 50));
-        for (int n = 0; n < 10; n++) {
+        for (int n = 0; n < NCH; n++) {
             // Per-iteration copy so each toggle's closure addresses its own channel.
             int c = n;
             DParam lb = PText(new RectangleF(pr.X + n * cw + 2, by, cw - 4, 14), ChTag(n), c >= 8 ? cTeal : cText);
@@ -473,7 +473,7 @@ partial class MixerForm : Form {
     void PageMouseDown(PointF lp, int clicks) {
         // Any click inside the EQ graph is consumed here, even when no handle is near, so it never
         // reaches the controls.
-        if (page == 3 && eqGraph.Contains(lp)) {
+        if (page == PG_EQ && eqGraph.Contains(lp)) {
             int h = EqHandleAt(lp);
             if (h >= 0) {
                 eqBand = h;

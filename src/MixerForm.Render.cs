@@ -102,7 +102,7 @@ namespace TelviRia
             g.FillEllipse(B(StatusColor(ChStatus(sel))), sc.X + 7, sc.Y + 7, 8, 8);
             Txt(g, ChTag(sel) + "   ·   " + ChName(sel), fHead, Color.White, new RectangleF(sc.X + 20, sc.Y + 1, sc.Width - 200, 21), sfL);
             Txt(g, PageNames[page], fSmall, cTeal, new RectangleF(sc.Right - 172, sc.Y + 2, 110, 20), sfR); // nama halaman (kanan header)
-            if (page != 0) DrawPage(g);
+            if (page != PG_SRC) DrawPage(g);
             else
             { // Beranda: daftar + info
                 RectangleF l = listRect;
@@ -159,7 +159,7 @@ namespace TelviRia
             DrawToast(g);
             // The ten footer cells hold only the static background and number labels; the live
             // fill is drawn in RenderOverlay. Outputs are labelled O1 and O2.
-            for (int i = 0; i < 10; i++) // footer: meter + label
+            for (int i = 0; i < NCH; i++) // footer: meter + label
             {
                 RectangleF m = MiniMeter(i);
                 FillRR(g, B(Hex(0x101822)), m, 2); // mini-meter bar
@@ -244,17 +244,17 @@ namespace TelviRia
             // Each panel block below adds its own transform and then restores r0 and saves it
             // again, so transforms never pile up across panels.
             GraphicsState r0 = g.Save();
-            Panel mp = panels[3];
+            Panel mp = panels[P_METER];
             if (mp.Visible)
             {
                 g.SmoothingMode = SmoothingMode.None;
                 g.TranslateTransform(mp.Tx, mp.Ty); g.ScaleTransform(mp.S, mp.S);
                 for (int i = 0; i < 4; i++)
-                    if (!Covered(3, MeterCol(i)))
+                    if (!Covered(P_METER, MeterCol(i)))
                         DrawSegs(g, MeterCol(i), 32, Level(i % 2 == 0 ? lvL[i / 2] : lvR[i / 2]), true);
                 g.Restore(r0); r0 = g.Save();
             }
-            for (int ch = 0; ch < 10; ch++)
+            for (int ch = 0; ch < NCH; ch++)
             {
                 Panel p = panels[StripPanel(ch)];
                 if (!p.Visible) continue;
@@ -283,32 +283,32 @@ namespace TelviRia
                 }
                 g.Restore(r0); r0 = g.Save();
             }
-            Panel dp = panels[2];
+            Panel dp = panels[P_DISP];
             if (dp.Visible)
             {
                 g.SmoothingMode = SmoothingMode.None;
                 g.TranslateTransform(dp.Tx, dp.Ty);
-                for (int ch = 0; ch < 10; ch++)
+                for (int ch = 0; ch < NCH; ch++)
                 {
                     RectangleF m = MiniMeter(ch);
                     int segN = StripSegN(ch); float frac = (float)Segs(Level(lv[ch]), segN) / segN;
                     // Empty meters and covered cells are skipped, and the static dark bar from the
                     // base bitmap shows through.
-                    if (frac <= 0 || Covered(2, m)) continue;
+                    if (frac <= 0 || Covered(P_DISP, m)) continue;
                     float f = m.Height * frac;
                     Color c = frac > .95f ? cRed : frac > .8f ? Hex(0xFFD23F) : (ch == sel ? cTeal : Hex(0x3EE06B));
                     g.FillRectangle(B(c), m.X, m.Bottom - f, m.Width, f);
                 }
-                if (!Covered(2, clockRect)) Txt(g, DateTime.Now.ToString("HH:mm"), fSmall, Hex(0xDFE6EE), clockRect, sfR);
-                if (page == 0 && !Covered(2, latRect))
+                if (!Covered(P_DISP, clockRect)) Txt(g, DateTime.Now.ToString("HH:mm"), fSmall, Hex(0xDFE6EE), clockRect, sfR);
+                if (page == PG_SRC && !Covered(P_DISP, latRect))
                 {
                     string lt = LatencyText();
                     // The latency value is parsed back out of the display text, with 99 as the
                     // fallback, so an unparsable string turns red.
                     if (lt.Length > 0) { float lv2 = PF(lt.Replace("DELAY ", "").Replace(" ms", ""), 99); Txt(g, lt, fSmall, lv2 < 15 ? cGreen : lv2 < 40 ? cAmber : cRed, latRect, sfR); }
                 }
-                if (page == 2 && !Covered(2, gainMeter)) DrawGainMeter(g);
-                if (page == 7) DrawGrMeters(g);
+                if (page == PG_GAIN && !Covered(P_DISP, gainMeter)) DrawGainMeter(g);
+                if (page == PG_DYN) DrawGrMeters(g);
                 g.Restore(r0);
             }
         }

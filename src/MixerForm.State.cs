@@ -20,7 +20,7 @@ namespace TelviRia
             // group is added.
             ctls.Clear();
 
-            curP = 0;
+            curP = P_PROC;
             for (int i = 0; i < 4; i++)
             {
                 // The four columns sit 80 units apart, so i=3 gives cx=282.
@@ -35,7 +35,7 @@ namespace TelviRia
                 BindPeq(i, eqOn, k1, k2, k3);
             }
 
-            curP = 1;
+            curP = P_SOFT;
             for (int i = 0; i < 5; i++)
             {
                 string txt = (i < 4) ? (i + 1).ToString() : "●";
@@ -44,7 +44,7 @@ namespace TelviRia
             }
             AddKnob(18, 236, 14, 0.50f, false);
 
-            curP = 2;
+            curP = P_DISP;
             for (int i = 0; i < PageNames.Length; i++)
             {
                 Ctl t = Add(Ctl.BTN, 0, 0, 54, 15, "");
@@ -54,11 +54,11 @@ namespace TelviRia
                 t.On = (i == 0);
             }
 
-            curP = 4;
+            curP = P_MON;
             AddKnob(46, 130, 17, 0.40f, false);
             AddKnob(46, 210, 30, 0.50f, true);
 
-            curP = 5;
+            curP = P_FX;
             {
                 string[] labels = { "FX 1", "FX 2", "FX 3", "FX 4", "MUTE 1", "MUTE 2", "MUTE 3",
                     "MUTE 4", "TAP", "ALT" };
@@ -72,7 +72,7 @@ namespace TelviRia
                 }
             }
 
-            curP = 6;   // UTILITAS: RESET / FREEZE / LAYER A/B
+            curP = P_NAV;   // UTILITAS: RESET / FREEZE / LAYER A/B
             {
                 string[] labels = { "HOME", "PFL", "COPY", "PASTE", "RESET", "FREEZE",
                     "LAYER A", "LAYER B" };
@@ -84,7 +84,7 @@ namespace TelviRia
                 }
             }
 
-            curP = 10;  // ROUTING
+            curP = P_BUS;  // ROUTING
             string[] targets = { "MIX 1", "MIX 2", "MIX 3", "MIX 4", "ST 1", "ST 2", "ST 3", "LR",
                 "GRP 1", "GRP 2", "GRP 3", "GRP 4", "MTX 1", "MTX 2", "DCA 1", "DCA 2" };
             for (int j = 0; j < targets.Length; j++)
@@ -96,7 +96,7 @@ namespace TelviRia
             Add(Ctl.BTN, 80, 476, 64, 26, "USER 2");
 
             // Per-strip
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < NCH; i++)
             {
                 // Every strip's controls are added at 0,0,1,1 and carry Ch so each one is tied to
                 // its channel.
@@ -461,25 +461,25 @@ namespace TelviRia
             // Levels
             float[] lvl = { 0.55f, 0f, 0.42f, 0.20f, 0.70f, 0.08f, 0.3f, 0f, 0.8f, 0.5f };
             // Meter levels for all 10 strips: 8 inputs followed by 2 outputs.
-            for (int i = 0; i < 10; i++) lv[i] = lvl[i];
+            for (int i = 0; i < NCH; i++) lv[i] = lvl[i];
             lvL[0] = 0.82f; lvR[0] = 0.76f; lvL[1] = 0.5f; lvR[1] = 0.47f;
 
             foreach (Ctl b in ctls)
-                if ((b.Kind == Ctl.LED && b.P == 0 && b.R.Y < 30 && b.R.X > 60)
+                if ((b.Kind == Ctl.LED && b.P == P_PROC && b.R.Y < 30 && b.R.X > 60)
                   || b.Caption == "ROUTING" || b.Label == "LAYER A" || b.Label == "MIX 1")
                     b.On = true;
             if (customLayout)
             {
-                panels[5].Visible = false; panels[1].Visible = false; panels[6].Visible = false;
-                SetBase(0, 6, 52, 340, 298);
-                SetBase(2, 352, 52, 760, 298);
-                SetBase(3, 1118, 52, 120, 298);
-                SetBase(4, 1244, 52, 150, 298);
-                SetBase(7, 6, 356, 470, 568);
-                SetBase(8, 482, 356, 470, 568);
-                SetBase(10, 958, 356, 152, 568);
-                SetBase(9, 1116, 356, 278, 568);
-                hoverPanel = 9;
+                panels[P_FX].Visible = false; panels[P_SOFT].Visible = false; panels[P_NAV].Visible = false;
+                SetBase(P_PROC, 6, 52, 340, 298);
+                SetBase(P_DISP, 352, 52, 760, 298);
+                SetBase(P_METER, 1118, 52, 120, 298);
+                SetBase(P_MON, 1244, 52, 150, 298);
+                SetBase(P_IN1, 6, 356, 470, 568);
+                SetBase(P_IN2, 482, 356, 470, 568);
+                SetBase(P_BUS, 958, 356, 152, 568);
+                SetBase(P_OUT, 1116, 356, 278, 568);
+                hoverPanel = P_OUT;
             }
 
             // Pengaturan strip contoh agar panel-panel unjuk gigi saat demo

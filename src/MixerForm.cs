@@ -180,8 +180,8 @@ namespace TelviRia
         {
             float dy = topRow ? 52 : 388, dh2 = topRow ? 330 : 536;
             var p = new Panel { Id = id, Title = title, Flex = flex, Design = new SizeF(dw, dh) };
-            if (id == 2) p.MinBody = new SizeF(420, 276);
-            else if (id == 9) p.MinBody = new SizeF(172, 330);
+            if (id == P_DISP) p.MinBody = new SizeF(420, 276);
+            else if (id == P_OUT) p.MinBody = new SizeF(172, 330);
             else if (flex) p.MinBody = new SizeF(340, 330);
             else p.MinBody = new SizeF(Math.Max(30, dw * 0.4f), Math.Max(60, dh * 0.4f));
             // Stored normalised against BaseArea so the layout follows any canvas size. Relayout

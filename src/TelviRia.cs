@@ -99,11 +99,11 @@ namespace TelviRia {
       if (pa.Header.Contains(p)) return;
 
       PointF lc = pa.ToLocal(p);
-      // Panel 2 holds the footer channel cells, the source list on page 0 and the parameter page
+      // The main display holds the footer channel cells, the source list on page 0 and the parameter page
       // on every other page. Those areas are checked before the general control hit test.
-      if (pid == 2) {
-        for (int i = 0; i < 10; i++) if (FooterCell(i).Contains(lc)) { SelectChannel(i); return; }
-        if (page != 0) {                       // กดหน้าอุปกรณ์ = เปลี่ยนพารามิเตอร์
+      if (pid == P_DISP) {
+        for (int i = 0; i < NCH; i++) if (FooterCell(i).Contains(lc)) { SelectChannel(i); return; }
+        if (page != PG_SRC) {                  // กดหน้าอุปกรณ์ = เปลี่ยนพารามิเตอร์
           if (pageRect.Contains(lc)) { PageMouseDown(lc, e.Clicks); return; }
         } else {
           if (listRect.Contains(lc)) {
@@ -125,9 +125,9 @@ namespace TelviRia {
       if (c == null) { if (!locked) StartDockDrag(pid, 0, p); return; }
       switch (c.Kind) {
         case Ctl.BTN: case Ctl.LED:              // toggle
-          // Toggles on panel 2 that carry an index are page tabs. They switch the page rather than
+          // Toggles on the main display that carry an index are page tabs. They switch the page rather than
           // flipping a value.
-          if (c.P == 2 && c.Idx >= 0) { SetPage(c.Idx); MarkSave(); return; }
+          if (c.P == P_DISP && c.Idx >= 0) { SetPage(c.Idx); MarkSave(); return; }
           if (c.SetOn != null) { TouchProcessing(c); c.SetOn(!c.GetOn()); MarkSave(); }
           else c.On = !c.On;
           break;
@@ -185,11 +185,11 @@ namespace TelviRia {
         dirty = true; Invalidate(); return;
       }
       if (dragParam != null) {
-        SliderFromX(dragParam, panels[2].ToLocal(p).X);
+        SliderFromX(dragParam, panels[P_DISP].ToLocal(p).X);
         dirty = true; Invalidate(); return;
       }
       if (dragEqBand >= 0) {
-        EqDragTo(dragEqBand, panels[2].ToLocal(p));
+        EqDragTo(dragEqBand, panels[P_DISP].ToLocal(p));
         dirty = true; Invalidate(); return;
       }
       if (drag != null) {
@@ -217,7 +217,7 @@ namespace TelviRia {
           else {
             PointF lc = pa.ToLocal(p);
             if (HitCtl(pid, lc) != null || OverDisplayItem(pid, lc)) cur = Cursors.Hand;
-            else if (!locked && !(pid == 2 && (page == 0 ? listRect.Contains(lc) : pageRect.Contains(lc)))) { cur = Cursors.SizeAll; ph = pid; }
+            else if (!locked && !(pid == P_DISP && (page == PG_SRC ? listRect.Contains(lc) : pageRect.Contains(lc)))) { cur = Cursors.SizeAll; ph = pid; }
           }
         }
       }
@@ -248,10 +248,10 @@ namespace TelviRia {
       PointF lp = panels[pid].ToLocal(p);
       // One wheel notch has a Delta of 120. Smaller high-resolution deltas round down to 0 steps.
       int steps = e.Delta / 120;
-      if (pid == 2 && page != 0 && pageRect.Contains(lp)) { PageWheel(lp, steps); return; }
+      if (pid == P_DISP && page != PG_SRC && pageRect.Contains(lp)) { PageWheel(lp, steps); return; }
       // Each notch scrolls the list 40 pixels. Scrolling up gives a positive Delta, which lowers
       // listScroll.
-      if (pid == 2 && page == 0 && listRect.Contains(lp)) { listScroll -= steps * 40; ClampScroll(); dirty = true; Invalidate(); return; }      // mouse wheel
+      if (pid == P_DISP && page == PG_SRC && listRect.Contains(lp)) { listScroll -= steps * 40; ClampScroll(); dirty = true; Invalidate(); return; }      // mouse wheel
       Ctl c = HitCtl(pid, lp);
       if (c == null) return;
       // One notch moves a fader or a bound knob by 0.02 and an unbound knob by 0.04.
