@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 namespace TelviRia {
-// 5: list row (mic/source/output).
+// A list row (mic/source/output).
 class ListItem {
   public string Text = "", Sub = "";
   public Color SubColor = Color.Gray;
@@ -28,7 +28,7 @@ class DParam {
   /// <summary>
   /// Disabled hides the value and dot since there is no data; Dim only lowers emphasis.
   /// </summary>
-  public bool Disabled, Dim;   // 5.5 схлопывание: Disabled = нет данных (значение/точка не рисуются),
+  public bool Disabled, Dim;   // схлопывание: Disabled = нет данных (значение/точка не рисуются),
                                // Dim = строка тусклее (нет подсветки/сабтитра/прогресса)
   public float Min, Max = 1, Def, Step, WheelStep; public bool Log;
   public float LabelW = 58, ValueW = 70;  // per-row column widths
@@ -39,9 +39,10 @@ class DParam {
   public Action Click;
   public string OnText, OffText;  // toggle pill text (choice: button labels)
   /// <summary>
-  /// RouteIn and RouteOut of -1 mean no editable route; they are only used when saving FxPanels.
+  /// RouteIn and RouteOut of -1 mean no route; a routing toggle names its own, so it can show
+  /// when the engine blocks that route against echo.
   /// </summary>
-  public int RouteIn = -1, RouteOut = -1;   // 5.3: editable input/output route for FxPanels save only
+  public int RouteIn = -1, RouteOut = -1;   // input/output of a routing toggle
 }
 
 // One strip's geometry in its panel body: slot width and left edge, centre, fader x, height,

@@ -16,8 +16,8 @@ namespace TelviRia {
     /// Ch of -1 targets the master bus instead of a channel.
     /// </summary>
     public int Ch = -1;          // -1 = мастер
-    public int Idx = -1;         // индекс FxPanels (btn/led/epb PLUGIN)
-    public int P;                // параметр параметрического EQ (EQC_BW..EQC_FFREQ)
+    public int Idx = -1;         // page index of a tab on the main display
+    public int Pid;              // id of the panel the control sits on
     public RectangleF R;
     public float Val = 0.5f;     // ручка/фейдер
     public string Caption; public bool On; public bool Big; // btn/led

@@ -343,7 +343,7 @@ namespace TelviRia
                 DrawPanelContent(g, id);
                 foreach (Ctl c in ctls)
                 {
-                    if (c.P == id)
+                    if (c.Pid == id)
                         DrawCtl(g, c);
                 }
                 // The main display panel also gets the display drawn inside its own clip and transform.

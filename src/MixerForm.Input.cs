@@ -111,7 +111,7 @@ namespace TelviRia
             for (int i = ctls.Count - 1; i >= 0; i--)
             {
                 Ctl c = ctls[i];
-                if (c.P != pid) continue;
+                if (c.Pid != pid) continue;
                 // Knobs get a hit area 6 px larger on each side than their drawn
                 // rectangle.
                 RectangleF h = c.Kind == Ctl.KNOB ? RectangleF.Inflate(c.R, 6, 6) : c.R;

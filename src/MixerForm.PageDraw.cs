@@ -308,7 +308,7 @@ namespace TelviRia
 
         private Ctl Add(int kind, float x, float y, float w, float h, string label)
         {
-            Ctl c = new Ctl(); c.Kind = kind; c.P = curP; c.R = new RectangleF(x, y, w, h); c.Label = label ?? "";
+            Ctl c = new Ctl(); c.Kind = kind; c.Pid = curP; c.R = new RectangleF(x, y, w, h); c.Label = label ?? "";
             ctls.Add(c); return c;
         }
         private Ctl AddKnob(float cx, float cy, float r, float val, bool big)

@@ -465,7 +465,7 @@ namespace TelviRia
             lvL[0] = 0.82f; lvR[0] = 0.76f; lvL[1] = 0.5f; lvR[1] = 0.47f;
 
             foreach (Ctl b in ctls)
-                if ((b.Kind == Ctl.LED && b.P == P_PROC && b.R.Y < 30 && b.R.X > 60)
+                if ((b.Kind == Ctl.LED && b.Pid == P_PROC && b.R.Y < 30 && b.R.X > 60)
                   || b.Caption == "ROUTING" || b.Label == "LAYER A" || b.Label == "MIX 1")
                     b.On = true;
             if (customLayout)

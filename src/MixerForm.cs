@@ -316,7 +316,7 @@ namespace TelviRia
         {
             foreach (var c in ctls)
             {
-                if (c.P != p.Id || c.Ch < 0) continue;
+                if (c.Pid != p.Id || c.Ch < 0) continue;
                 var g = Geo(c.Ch);
                 if (c.Kind == Ctl.BTN)
                 {
@@ -360,7 +360,7 @@ namespace TelviRia
             // spacing between tabs.
             float tw = (W - 8) / 8f, bw = Math.Min(54, tw - 10);   // page tabs under the bezel
             foreach (var c in ctls)
-                if (c.P == P_DISP && c.Idx >= 0)
+                if (c.Pid == P_DISP && c.Idx >= 0)
                     c.R = new RectangleF(4 + c.Idx * tw + (tw - bw) / 2f, dBezel.Bottom + 8, bw, 15);
             // Scroll is re-clamped and the page rebuilt because list and page rects just changed
             // size.
@@ -408,7 +408,7 @@ namespace TelviRia
             // DParam belongs to the page being discarded.
             page = Math.Max(0, Math.Min(PageNames.Length - 1, pg));
             foreach (var c in ctls)
-                if (c.P == P_DISP && c.Idx >= 0) c.On = c.Idx == page;
+                if (c.Pid == P_DISP && c.Idx >= 0) c.On = c.Idx == page;
             dragParam = null; dragEqBand = -1; shownPageDyn = "";
             BuildPage();
             dirty = true; Invalidate();

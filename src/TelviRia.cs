@@ -127,7 +127,7 @@ namespace TelviRia {
         case Ctl.BTN: case Ctl.LED:              // toggle
           // Toggles on the main display that carry an index are page tabs. They switch the page rather than
           // flipping a value.
-          if (c.P == P_DISP && c.Idx >= 0) { SetPage(c.Idx); MarkSave(); return; }
+          if (c.Pid == P_DISP && c.Idx >= 0) { SetPage(c.Idx); MarkSave(); return; }
           if (c.SetOn != null) { TouchProcessing(c); c.SetOn(!c.GetOn()); MarkSave(); }
           else c.On = !c.On;
           break;
@@ -193,7 +193,7 @@ namespace TelviRia {
         dirty = true; Invalidate(); return;
       }
       if (drag != null) {
-        PointF lp = panels[drag.P].ToLocal(p);
+        PointF lp = panels[drag.Pid].ToLocal(p);
         if (drag.Kind == Ctl.KNOB) {
           // 160 pixels of vertical travel cover the full 0..1 range. With Shift held it takes 640,
           // four times finer.

@@ -16,7 +16,7 @@ namespace TelviRia.Tests {
             MixerForm f = Rig.Form(false);
             Engine e = Rig.Eng(f);
             Ctl fader = Rig.Ctl(f, c => c.Kind == Ctl.FADER && c.Ch == 5);
-            PointF cap = Rig.AtPoint(f, fader.P, new PointF(0, (float)Rig.Call(f, "FaderY", 5, 0.75f)));
+            PointF cap = Rig.AtPoint(f, fader.Pid, new PointF(0, (float)Rig.Call(f, "FaderY", 5, 0.75f)));
             cap.X = Rig.At(f, fader).X;
             Rig.Drag(f, cap, new PointF(cap.X, cap.Y + 80));
             Assert.True(e.Ins[5].Fader < 0.6f);
@@ -180,7 +180,7 @@ namespace TelviRia.Tests {
             Assert.True(fx1.On);
             Rig.Click(f, Rig.At(f, fx1));
             Assert.False(fx1.On);
-            Ctl level = Rig.Ctl(f, c => c.P == 4 && c.Big);
+            Ctl level = Rig.Ctl(f, c => c.Pid == 4 && c.Big);
             PointF k = Rig.At(f, level);
             Rig.Drag(f, k, new PointF(k.X, k.Y - 20));
             Assert.True(level.Val > 0.5f);

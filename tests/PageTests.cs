@@ -136,7 +136,7 @@ namespace TelviRia.Tests {
         [Fact]
         public void ProcessingPanelKnobsAndLedsEditTheSelectedChannelAndOpenTheirPage() {
             ChanDsp d = e.Ins[1].Dsp;
-            Ctl width = Rig.Ctl(f, c => c.P == 0 && c.Kind == Ctl.KNOB && c.Band == 2 && c.ValText().StartsWith("Q"));
+            Ctl width = Rig.Ctl(f, c => c.Pid == 0 && c.Kind == Ctl.KNOB && c.Band == 2 && c.ValText().StartsWith("Q"));
             PointF w = Rig.At(f, width);
             Rig.Drag(f, w, new PointF(w.X, w.Y - 120));
             Assert.True(d.EqQ[2] > 2f);                       // log 0.3..8, not raw Q
@@ -144,10 +144,10 @@ namespace TelviRia.Tests {
             Assert.Equal(2, Rig.Get<int>(f, "eqBand"));
             Rig.Click(f, w, 2);
             Assert.Equal(ChanDsp.DefQ[2], d.EqQ[2]);
-            Ctl hpf = Rig.Ctl(f, c => c.P == 0 && c.Kind == Ctl.LED && c.PageOf != null && c.PageOf() == 3 && c.Band < 0);
+            Ctl hpf = Rig.Ctl(f, c => c.Pid == 0 && c.Kind == Ctl.LED && c.PageOf != null && c.PageOf() == 3 && c.Band < 0);
             Rig.Click(f, Rig.At(f, hpf));
             Assert.True(d.HpfOn);
-            Ctl comp = Rig.Ctl(f, c => c.P == 0 && c.Kind == Ctl.KNOB && c.ValText != null && c.ValText() == "-18.0 dB");
+            Ctl comp = Rig.Ctl(f, c => c.Pid == 0 && c.Kind == Ctl.KNOB && c.ValText != null && c.ValText() == "-18.0 dB");
             Rig.Wheel(f, Rig.At(f, comp), 5);
             Assert.True(d.CompThr > -18f);
             Assert.Equal(7, Rig.Get<int>(f, "page"));

@@ -101,7 +101,7 @@ namespace TelviRia.Tests {
         static PointF Mid(RectangleF r) { return new PointF(r.X + r.Width / 2, r.Y + r.Height / 2); }
         // Centre of a rect local to panel pid, in canvas coordinates.
         public static PointF At(MixerForm f, int pid, RectangleF local) { return Mid(Panels(f)[pid].ToCanvas(local)); }
-        public static PointF At(MixerForm f, Ctl c) { return At(f, c.P, c.R); }
+        public static PointF At(MixerForm f, Ctl c) { return At(f, c.Pid, c.R); }
 
         public static Ctl Ctl(MixerForm f, Predicate<Ctl> which) { return Get<List<Ctl>>(f, "ctls").Find(which); }
         // A parameter of the open page of the main display, by label.
@@ -132,7 +132,7 @@ namespace TelviRia.Tests {
             Set(f, "listScroll", 0f);
             Call(f, "ChooseItem", it);
         }
-        public static void Page(MixerForm f, int page) { Click(f, At(f, Ctl(f, c => c.P == 2 && c.Idx == page))); }
+        public static void Page(MixerForm f, int page) { Click(f, At(f, Ctl(f, c => c.Pid == 2 && c.Idx == page))); }
         public static void Select(MixerForm f, int ch) { Click(f, At(f, Ctl(f, c => c.Kind == TelviRia.Ctl.LCD && c.Ch == ch))); }
     }
 }
