@@ -112,9 +112,8 @@ namespace TelviRia {
                     }
                     ch.ActiveDeviceId = "";
                     ac = CA.ActivateProcessLoopback(pid, include);
-                    // AUTOCONVERTPCM | SRC_DEFAULT_QUALITY | EVENTCALLBACK | LOOPBACK
                     int rc = ac.Initialize(CA.AUDCLNT_SHAREMODE_SHARED,
-                        unchecked((int)0x88060000),
+                        CA.AUDCLNT_STREAMFLAGS_AUTOCONVERTPCM | CA.AUDCLNT_STREAMFLAGS_SRC_DEFAULT_QUALITY | CA.AUDCLNT_STREAMFLAGS_EVENTCALLBACK | CA.AUDCLNT_STREAMFLAGS_LOOPBACK,
                         20 * CA.REFTIMES_PER_MS, 0, fmt, IntPtr.Zero);
                     CA.Check(rc, "Initialize (app)");
                     ch.PeriodMs = 10f; ch.LowLatency = false;   // app: jalur shared biasa
