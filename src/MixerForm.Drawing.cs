@@ -30,13 +30,13 @@ namespace TelviRia
                     xl.Add(r.X);
                     // The extra targets sit 6 units outside the other panel, so a snapped panel
                     // lands beside it with a 6-unit gap instead of overlapping its edge.
-                    xl.Add(r.Right + 6f);
+                    xl.Add(r.Right + GAP);
                     xr.Add(r.Right);
-                    xr.Add(r.X - 6f);
+                    xr.Add(r.X - GAP);
                     yt.Add(r.Y);
-                    yt.Add(r.Bottom + 6f);
+                    yt.Add(r.Bottom + GAP);
                     yb.Add(r.Bottom);
-                    yb.Add(r.Y - 6f);
+                    yb.Add(r.Y - GAP);
                 }
             }
         }
@@ -77,11 +77,11 @@ namespace TelviRia
             // Snapping works only when an edge is within 9 units of a target. When both edges
             // qualify, the closer one wins, and a tie goes to the left edge. Example: x=103,
             // w=100, left target 100 (d1=3), right target 210 (x+w=203, d2=7) gives x=100.
-            if (Math.Min(d1, d2) <= 9f)
+            if (Math.Min(d1, d2) <= SNAP)
                 x = d1 <= d2 ? snapL : snapR - w;
             float snapT = Nearest(y, yt, out d1);
             float snapB = Nearest(y + h, yb, out d2);
-            if (Math.Min(d1, d2) <= 9f)
+            if (Math.Min(d1, d2) <= SNAP)
                 y = d1 <= d2 ? snapT : snapB - h;
             // The clamp runs after snapping, so a snap target can never push the panel out of the
             // area. If the panel is wider than the area, area.Right-w is below area.X, Max returns
@@ -106,35 +106,35 @@ namespace TelviRia
             float minW = p.MinBody.Width;
             // The minimum height adds 22 to the body minimum. Linked panels get the same 22 below,
             // so both size checks agree.
-            float minH = p.MinBody.Height + 22f;
-            if ((edges & 1) != 0)
+            float minH = p.MinBody.Height + Panel.HDR;
+            if ((edges & EL) != 0)
             {
                 left = r0.X + dx;
                 snap = Nearest(left, xl, out dist);
-                if (dist <= 9f) left = snap;
+                if (dist <= SNAP) left = snap;
                 // Left is handled before right, so it is clamped against the starting right edge.
                 // Right is then clamped against the new left.
                 left = Math.Max(area.X, Math.Min(right - minW, left));
             }
-            if ((edges & 2) != 0)
+            if ((edges & ER) != 0)
             {
                 right = r0.Right + dx;
                 snap = Nearest(right, xr, out dist);
-                if (dist <= 9f) right = snap;
+                if (dist <= SNAP) right = snap;
                 right = Math.Min(area.Right, Math.Max(left + minW, right));
             }
-            if ((edges & 4) != 0)
+            if ((edges & ET) != 0)
             {
                 top = r0.Y + dy;
                 snap = Nearest(top, yt, out dist);
-                if (dist <= 9f) top = snap;
+                if (dist <= SNAP) top = snap;
                 top = Math.Max(area.Y, Math.Min(bottom - minH, top));
             }
-            if ((edges & 8) != 0)
+            if ((edges & EB) != 0)
             {
                 bottom = r0.Bottom + dy;
                 snap = Nearest(bottom, yb, out dist);
-                if (dist <= 9f) bottom = snap;
+                if (dist <= SNAP) bottom = snap;
                 bottom = Math.Min(area.Bottom, Math.Max(top + minH, bottom));
             }
             // linked neighbours keep their minimum size
@@ -143,24 +143,24 @@ namespace TelviRia
                 Panel other = lnk[i];
                 RectangleF o = lnk0[i];
                 float ow = other.MinBody.Width;
-                float oh = other.MinBody.Height + 22f;
+                float oh = other.MinBody.Height + Panel.HDR;
                 switch (lnkSide[i])
                 {
-                    case 1:
+                    case EL:
                         // This keeps the neighbour on this side at its minimum width plus the
                         // 6-unit gap. Example: neighbour X=0, min width 100 gives left >= 106. It
                         // runs after the area clamp and the minimum-size clamp, so it overrides
                         // them.
-                        left = Math.Max(left, o.X + ow + 6f);
+                        left = Math.Max(left, o.X + ow + GAP);
                         break;
-                    case 2:
-                        right = Math.Min(right, o.Right - ow - 6f);
+                    case ER:
+                        right = Math.Min(right, o.Right - ow - GAP);
                         break;
-                    case 4:
-                        top = Math.Max(top, o.Y + oh + 6f);
+                    case ET:
+                        top = Math.Max(top, o.Y + oh + GAP);
                         break;
-                    case 8:
-                        bottom = Math.Min(bottom, o.Bottom - oh - 6f);
+                    case EB:
+                        bottom = Math.Min(bottom, o.Bottom - oh - GAP);
                         break;
                 }
             }

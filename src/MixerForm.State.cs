@@ -754,10 +754,10 @@ namespace TelviRia
             int m = 0;
             // The bits are W=1, E=2, N=4 and S=8. W is checked before E and S before N, so a very
             // narrow panel favours W and S.
-            if (pt.X <= r.X + e) m |= 1;            // W
-            else if (pt.X >= r.Right - e) m |= 2;   // E
-            if (pt.Y >= r.Bottom - e) m |= 8;       // S
-            else if (pt.Y <= r.Y + 3) m |= 4;       // N (3px)
+            if (pt.X <= r.X + e) m |= EL;           // W
+            else if (pt.X >= r.Right - e) m |= ER;  // E
+            if (pt.Y >= r.Bottom - e) m |= EB;      // S
+            else if (pt.Y <= r.Y + 3) m |= ET;      // N (3px)
             return m;
         }
 
@@ -765,9 +765,9 @@ namespace TelviRia
         {
             // For corners, W xor N picks the diagonal: NE (6) and SW (9) get NESW, while NW (5)
             // and SE (10) get NWSE.
-            bool horiz = (e & 3) != 0, vert = (e & 12) != 0;
+            bool horiz = (e & (EL | ER)) != 0, vert = (e & (ET | EB)) != 0;
             if (horiz && vert)
-                return ((e & 1) != 0) != ((e & 4) != 0) ? Cursors.SizeNESW : Cursors.SizeNWSE;
+                return ((e & EL) != 0) != ((e & ET) != 0) ? Cursors.SizeNESW : Cursors.SizeNWSE;
             if (!horiz) return Cursors.SizeNS;
             return Cursors.SizeWE;
         }

@@ -37,10 +37,10 @@ namespace TelviRia {
           // Panels sit 6 apart. A neighbour counts as touching when the gap is within 4 of that,
           // so a neighbour ending at X = 100 links to a left edge anywhere from X = 102 to 110.
           // Only the first matching side is kept per neighbour.
-          if ((edges & 1) != 0 && vOverlap && Math.Abs(r.Right + 6f - a.X) <= 4f) side = 1;
-          else if ((edges & 2) != 0 && vOverlap && Math.Abs(a.Right + 6f - r.X) <= 4f) side = 2;
-          else if ((edges & 4) != 0 && hOverlap && Math.Abs(r.Bottom + 6f - a.Y) <= 4f) side = 4;
-          else if ((edges & 8) != 0 && hOverlap && Math.Abs(a.Bottom + 6f - r.Y) <= 4f) side = 8;
+          if ((edges & EL) != 0 && vOverlap && Math.Abs(r.Right + GAP - a.X) <= 4f) side = EL;
+          else if ((edges & ER) != 0 && vOverlap && Math.Abs(a.Right + GAP - r.X) <= 4f) side = ER;
+          else if ((edges & ET) != 0 && hOverlap && Math.Abs(r.Bottom + GAP - a.Y) <= 4f) side = ET;
+          else if ((edges & EB) != 0 && hOverlap && Math.Abs(a.Bottom + GAP - r.Y) <= 4f) side = EB;
           // The three lists are parallel and are always added to together; OnMouseMove indexes
           // them by the same i.
           if (side != 0) { lnk.Add(nb); lnkSide.Add(side); lnk0.Add(r); }
@@ -175,10 +175,10 @@ namespace TelviRia {
           switch (lnkSide[i]) {
             // Each linked neighbour keeps its far edge from its start rect and moves only the
             // shared edge, which stays 6 from the dragged rect.
-            case 1: nr2 = RectangleF.FromLTRB(r.X, r.Y, nr.X - 6f, r.Bottom); break;       // อยู่ซ้าย: ขยับขอบขวา
-            case 2: nr2 = RectangleF.FromLTRB(nr.Right + 6f, r.Y, r.Right, r.Bottom); break; // อยู่ขวา: ขยับขอบซ้าย
-            case 4: nr2 = RectangleF.FromLTRB(r.X, r.Y, r.Right, nr.Y - 6f); break;        // อยู่บน: ขยับขอบล่าง
-            default: nr2 = RectangleF.FromLTRB(r.X, nr.Bottom + 6f, r.Right, r.Bottom); break; // อยู่ล่าง: ขยับขอบบน
+            case EL: nr2 = RectangleF.FromLTRB(r.X, r.Y, nr.X - GAP, r.Bottom); break;       // อยู่ซ้าย: ขยับขอบขวา
+            case ER: nr2 = RectangleF.FromLTRB(nr.Right + GAP, r.Y, r.Right, r.Bottom); break; // อยู่ขวา: ขยับขอบซ้าย
+            case ET: nr2 = RectangleF.FromLTRB(r.X, r.Y, r.Right, nr.Y - GAP); break;        // อยู่บน: ขยับขอบล่าง
+            default: nr2 = RectangleF.FromLTRB(r.X, nr.Bottom + GAP, r.Right, r.Bottom); break; // อยู่ล่าง: ขยับขอบบน
           }
           nb.Rect = nr2; nb.N = Norm(nr2, Area); LayoutPanel(nb);
         }
