@@ -90,7 +90,7 @@ namespace TelviRia {
             AutoResetEvent evt = new AutoResetEvent(false);
             IntPtr procH = IntPtr.Zero;
             try {
-                bool useEvent = true; int ch2 = 2;
+                bool useEvent = true; int channels = 2;
                 int appPid = 0;
                 // Per-process loopback: SystemAll excludes this process so its own mix output is
                 // not captured back into itself.
@@ -125,7 +125,7 @@ namespace TelviRia {
                     ch.Resolved = CA.GetName(dev);
                     ch.Adapter = CA.GetAdapter(dev);
                     StreamInfo info = CA.OpenStream(dev, lb ? CA.AUDCLNT_STREAMFLAGS_LOOPBACK : 0, !lb, fmt);
-                    ac = info.Client; useEvent = info.UseEvent; ch2 = info.Channels;
+                    ac = info.Client; useEvent = info.UseEvent; channels = info.Channels;
                     ch.PeriodMs = info.PeriodFrames / 48f;
                     ch.LowLatency = info.LowLatency;
                 }
@@ -153,17 +153,17 @@ namespace TelviRia {
                         if (n > sbuf.Length) sbuf = new float[n];
                         if ((flags & CA.AUDCLNT_BUFFERFLAGS_SILENT) != 0 || data == IntPtr.Zero) {
                             Array.Clear(sbuf, 0, n);
-                        } else if (ch2 == 2) {
+                        } else if (channels == 2) {
                             Marshal.Copy(data, sbuf, 0, n);
                         } else {
-                            int ns = (int)nframes * ch2;
+                            int ns = (int)nframes * channels;
                             if (ns > sbN.Length) sbN = new float[ns];
                             Marshal.Copy(data, sbN, 0, ns);
                             for (int f = 0; f < nframes; f++) {
-                                sbuf[f * 2] = sbN[f * ch2];
+                                sbuf[f * 2] = sbN[f * channels];
                                 // Mono is duplicated to both sides; channels beyond the first two
                                 // are ignored.
-                                sbuf[f * 2 + 1] = ch2 == 1 ? sbN[f * ch2] : sbN[f * ch2 + 1];
+                                sbuf[f * 2 + 1] = channels == 1 ? sbN[f * channels] : sbN[f * channels + 1];
                             }
                         }
                         // Released before Push, so the device buffer is not held while the engine

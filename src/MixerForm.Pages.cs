@@ -158,14 +158,14 @@ partial class MixerForm : Form {
     void BuildRouting(RectangleF pr) {
         PText(new RectangleF(pr.X, pr.Y, pr.Width, 14), "Klik kotak untuk menyambung / memutus jalur  INPUT → OUTPUT", cDim);
         float lw = 92;
-        float my = pr.Y + 18;
-        float my1 = 20;
+        float headY = pr.Y + 18;
+        float btnH = 20;
         float cw = (pr.Width - lw) / 8;
-        float sY = 30;
-        float top = my + sY;
-        float gy = Math.Max(22f, (pr.Bottom - my1 - 6 - my - sY) / 2f);
+        float headH = 30;
+        float top = headY + headH;
+        float gy = Math.Max(22f, (pr.Bottom - btnH - 6 - headY - headH) / 2f);
         for (int n = 0; n < 8; n++) {
-            DParam h = PText(new RectangleF(pr.X + lw + n * cw + 2, my, cw - 4, sY), "IN " + (n + 1), cText);
+            DParam h = PText(new RectangleF(pr.X + lw + n * cw + 2, headY, cw - 4, headH), "IN " + (n + 1), cText);
             h.Sub = ChName(n);
             h.Center = true;
         }
@@ -187,13 +187,13 @@ partial class MixerForm : Form {
             }
         }
         float bx = pr.X + lw;
-        PButton(new RectangleF(bx, pr.Bottom - my1, 120, my1), "SEMUA ON", () => {
+        PButton(new RectangleF(bx, pr.Bottom - btnH, 120, btnH), "SEMUA ON", () => {
             for (int nn = 0; nn < 8; nn++)
                 for (int pp = 0; pp < 2; pp++) {
                     eng.SetRoute(nn, pp, true);
                 }
         });
-        PButton(new RectangleF(bx + 126, pr.Bottom - my1, 120, my1), "SEMUA OFF", () => {
+        PButton(new RectangleF(bx + 126, pr.Bottom - btnH, 120, btnH), "SEMUA OFF", () => {
             for (int nn = 0; nn < 8; nn++)
                 for (int pp = 0; pp < 2; pp++) {
                     eng.SetRoute(nn, pp, false);

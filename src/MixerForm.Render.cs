@@ -11,7 +11,7 @@ namespace TelviRia
     internal partial class MixerForm : Form
     {
         // ============================================================
-        //  BASE RENDER — semua kromom statis, di canvas virtual
+        //  BASE RENDER — semua krom statis, di canvas virtual
         // ============================================================
         void DrawKnob(Graphics g, float cx, float cy, float r, float v, bool big, bool active)
         {
