@@ -109,13 +109,13 @@ namespace TelviRia
                     float ox = r.X;
                     if (!string.IsNullOrEmpty(d.Label))
                     { Txt(g, d.Label, fTiny, cText, new RectangleF(r.X, r.Y, d.LabelW - 4, r.Height), sfL); ox += d.LabelW; }
-                    int kn = d.Options.Length; int sel2 = d.GetI();
+                    int kn = d.Options.Length; int chosen = d.GetI();
                     // Options share the width left of the label evenly; an empty Options array
                     // makes kn zero, and the loop then draws nothing.
                     float cw = (r.Right - ox) / kn;
                     float obh = Math.Min(r.Height - 4, 20f);
                     for (int i = 0; i < kn; i++)
-                        DrawButton(g, new RectangleF(ox + i * cw + 1, r.Y + (r.Height - obh) / 2, cw - 2, obh), d.Options[i], i == sel2, cGreen, Color.Empty, 3f);
+                        DrawButton(g, new RectangleF(ox + i * cw + 1, r.Y + (r.Height - obh) / 2, cw - 2, obh), d.Options[i], i == chosen, cGreen, Color.Empty, 3f);
                     break;
 
                 case DParam.BUTTON:                 // tombol penuh lebar
@@ -194,10 +194,10 @@ namespace TelviRia
             using (Pen pc = new Pen(d.EqOn ? cTeal : Hex(0x3A5560), 2f)) g.DrawLines(pc, pts);
             for (int i = 0; i < 4; i++)
             {
-                PointF h = EqHandle(i); bool sel2 = i == eqBand; bool live = d.EqOn && d.BandOn[i];
+                PointF h = EqHandle(i); bool isSelected = i == eqBand; bool live = d.EqOn && d.BandOn[i];
                 Color bc = live ? BandColors[i] : Hex(0x4A515C);
-                float hr = sel2 ? 7f : 5f;
-                if (sel2) g.FillEllipse(B(A(bc, 70)), h.X - hr - 5, h.Y - hr - 5, (hr + 5) * 2, (hr + 5) * 2);
+                float hr = isSelected ? 7f : 5f;
+                if (isSelected) g.FillEllipse(B(A(bc, 70)), h.X - hr - 5, h.Y - hr - 5, (hr + 5) * 2, (hr + 5) * 2);
                 g.FillEllipse(B(bc), h.X - hr, h.Y - hr, hr * 2, hr * 2);
                 using (Pen po = new Pen(Color.Black, 1f)) g.DrawEllipse(po, h.X - hr, h.Y - hr, hr * 2, hr * 2);
                 TxtC(g, BandNames[i], fTiny, bc, h.X, h.Y - 24, 30);

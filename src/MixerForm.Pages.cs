@@ -380,9 +380,9 @@ partial class MixerForm : Form {
             DParam pt = PText(new RectangleF(pr.X + n * cw + 2, by + 18 + bh, cw - 4, 14), ChName(n), cDim);
             pt.Center = true;
         }
-        DParam desc2 = PText(new RectangleF(pr.X, pr.Bottom - 28, pr.Width, 28),
+        DParam tip = PText(new RectangleF(pr.X, pr.Bottom - 28, pr.Width, 28),
              "Tips: crossover 12 dB/okt biasanya butuh speaker SUB dibalik (Ø BALIK) supaya menyatu di titik crossover.", cDim);
-        desc2.Wrap = true;
+        tip.Wrap = true;
     }
 
     void BuildDyn(RectangleF pr) {

@@ -63,10 +63,10 @@ namespace TelviRia
         {
             // Only the selected channel gets the translucent ring, inflated 3 px on each side, and
             // the thicker teal outline.
-            bool sel1 = ch == sel;
-            if (sel1) FillRR(g, B(A(cTeal, 45)), RectangleF.Inflate(r, 3, 3), 7); // selection ring
+            bool isSelected = ch == sel;
+            if (isSelected) FillRR(g, B(A(cTeal, 45)), RectangleF.Inflate(r, 3, 3), 7); // selection ring
             FillGrad(g, r, 4, Hex(0x10203A), Hex(0x08101C));
-            StrokeRR(g, sel1 ? cTeal : Hex(0x2A3B55), sel1 ? 1.6f : 1.1f, r, 4);
+            StrokeRR(g, isSelected ? cTeal : Hex(0x2A3B55), isSelected ? 1.6f : 1.1f, r, 4);
             string st = ChStatus(ch);
             Txt(g, ChTag(ch), fLcdTag, Hex(0x7FC8FF), new RectangleF(r.X + 5, r.Y + 2, 50, 14), sfL);
             // Inputs show their source type tag. Outputs show VMIC or OUT only when a device is
@@ -305,7 +305,7 @@ namespace TelviRia
                     string lt = LatencyText();
                     // The latency value is parsed back out of the display text, with 99 as the
                     // fallback, so an unparsable string turns red.
-                    if (lt.Length > 0) { float lv2 = PF(lt.Replace("DELAY ", "").Replace(" ms", ""), 99); Txt(g, lt, fSmall, lv2 < 15 ? cGreen : lv2 < 40 ? cAmber : cRed, latRect, sfR); }
+                    if (lt.Length > 0) { float latMs = PF(lt.Replace("DELAY ", "").Replace(" ms", ""), 99); Txt(g, lt, fSmall, latMs < 15 ? cGreen : latMs < 40 ? cAmber : cRed, latRect, sfR); }
                 }
                 if (page == PG_GAIN && !Covered(P_DISP, gainMeter)) DrawGainMeter(g);
                 if (page == PG_DYN) DrawGrMeters(g);

@@ -29,10 +29,10 @@ namespace TelviRia
                 Ctl gn = AddKnob(cx, 54, 19, 0.50f, false);
                 BindTop(i, tg, gn);
                 Ctl eqOn = Add(Ctl.LED, cx + 12, 96, 20, 9, "");
-                Ctl k1 = AddKnob(cx, 140, 15, 0.50f, false);
-                Ctl k2 = AddKnob(cx, 187, 15, 0.50f, false);
-                Ctl k3 = AddKnob(cx, 234, 15, 0.50f, false);
-                BindPeq(i, eqOn, k1, k2, k3);
+                Ctl kw = AddKnob(cx, 140, 15, 0.50f, false);
+                Ctl kf = AddKnob(cx, 187, 15, 0.50f, false);
+                Ctl kg = AddKnob(cx, 234, 15, 0.50f, false);
+                BindPeq(i, eqOn, kw, kf, kg);
             }
 
             curP = P_SOFT;
